@@ -115,7 +115,7 @@ public static class Account
         if (!r.Ok || token is null || accountEmail is null)
         {
             if (Util.Str(r.Json, "code") == "totp_required")
-                return new AuthResult(false, Util.Str(r.Json, "error"), NeedsTotp: true);
+                return new AuthResult(false, Util.Str(r.Json, "error"), TotpRequired: true);
             return new AuthResult(false, Util.Str(r.Json, "error") ?? "Couldn't sign in. Check your connection.");
         }
         Save(token, accountEmail);

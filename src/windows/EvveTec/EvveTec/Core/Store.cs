@@ -42,7 +42,7 @@ public static class Store
         catch { /* best effort */ }
     }
 
-    public static T Load<T>(string file, T fallback)
+    public static T Load<T>(string file, T fallback = default!)
     {
         try
         {

@@ -1,0 +1,114 @@
+using EvveTec.Core;
+using Xunit;
+
+namespace EvveTec.Tests;
+
+/// <summary>Core jobs that need no server: M3U, profiles, age policy, title matching, redaction, parental limits.</summary>
+public class OfflineTests
+{
+    const string M3u = "#EXTM3U\n#EXTINF:-1 tvg-id=\"news.uk\" tvg-logo=\"http://logo/n.png\" group-title=\"News\",News One\nhttp://example.invalid/1.ts\n" +
+                       "#EXTINF:-1,Second News\nhttp://example.invalid/2.ts\n#EXTINF:-1 group-title=\"Sport\",Match\n#EXTVLCOPT:foo\nhttp://example.invalid/3.ts\n";
+
+    [Fact]
+    public void M3uParsingKeepsGroupsLogosAndUrls()
+    {
+        var ch = Providers.ParseM3U(M3u);
+        Assert.Equal(new[] { "News One", "Second News", "Match" }, ch.Select(c => c.Name));
+        Assert.Equal("news.uk", ch[0].EpgChannelId);
+        Assert.Equal("http://logo/n.png", ch[0].Logo);
+        Assert.Equal("News", ch[1].GroupTitle);            // a group carries on to the entries below it
+        Assert.Equal("Sport", ch[2].GroupTitle);
+        Assert.Equal("http://example.invalid/3.ts", ch[2].DirectUrl);
+    }
+
+    [Fact]
+    public async Task PastedPlaylistIsCheckedAndAddedWithFirstProfile()
+    {
+        await Assert.ThrowsAsync<ConnectError>(() => Providers.Connect(ConnectMethod.Paste, new ConnectInput { Paste = "not a playlist" }));
+        var steps = new List<List<Check>>();
+        var p = await Providers.Connect(ConnectMethod.Paste, new ConnectInput { Paste = M3u, Name = "Mine" }, steps.Add);
+        Assert.Equal(PlaylistType.M3uLocal, p.Type);
+        Assert.Contains(AppState.Playlists, x => x.Id == p.Id);
+        Assert.Equal(CheckState.Done, steps.Last()[0].State);
+        Assert.Contains(AppState.Profiles, x => x.Name == "Me");
+        Assert.Equal(3, Providers.ParseM3U(await Providers.FetchM3UText(p)).Count);
+    }
+
+    [Fact]
+    public void EachProfileKeepsItsOwnFavouritesAndResume()
+    {
+        if (AppState.Profiles.Count == 0) AppState.AddPlaylist(new Playlist { Type = PlaylistType.M3uLocal, M3u = M3u, Name = "P" });
+        var me = AppState.ActiveProfile!;
+        var kid = new Profile { Name = "Kid", IsKids = true };
+        AppState.SetProfiles(AppState.Profiles.Append(kid).ToList());
+        AppState.ToggleFavorite(new FavoriteEntry { Key = AppState.KeyOf(ContentKind.Movie, "m1"), Kind = ContentKind.Movie, Id = "m1", Name = "M1" });
+        AppState.SaveResume(new ResumePoint { Key = "movie:m1", Kind = ContentKind.Movie, Id = "m1", PositionMs = 60_000 });
+        AppState.SwitchProfile(kid.Id);
+        Assert.False(AppState.IsFavorite(ContentKind.Movie, "m1"));
+        Assert.Null(AppState.GetResume("movie:m1"));
+        AppState.SwitchProfile(me.Id);
+        Assert.True(AppState.IsFavorite(ContentKind.Movie, "m1"));
+        Assert.Equal(60_000, AppState.GetResume("movie:m1")!.PositionMs);
+        AppState.RemoveProfile(kid);
+        Assert.DoesNotContain(AppState.Profiles, p => p.Id == kid.Id);
+        AppState.ToggleFavorite(new FavoriteEntry { Key = "movie:m1", Kind = ContentKind.Movie, Id = "m1" });   // toggles off
+        Assert.False(AppState.IsFavorite(ContentKind.Movie, "m1"));
+    }
+
+    [Fact]
+    public void AgePolicyFollowsLimitKidsProfileAndUnratedBlock()
+    {
+        AppState.UpdateSettings(s => { s.MaxAgeRating = "PG-13"; s.BlockUnratedTitles = false; });
+        Assert.True(AgePolicy.Blocked("R"));
+        Assert.False(AgePolicy.Blocked("pg-13"));
+        Assert.False(AgePolicy.Blocked("NR"));
+        AppState.UpdateSettings(s => s.BlockUnratedTitles = true);
+        Assert.True(AgePolicy.Blocked("NR"));
+        AppState.UpdateSettings(s => { s.MaxAgeRating = "off"; s.BlockUnratedTitles = false; });
+        Assert.False(AgePolicy.Blocked("NC-17"));
+        Assert.Equal("off", AgePolicy.EffectiveLimit());
+    }
+
+    [Fact]
+    public void TitleMatchingStripsProviderTagsAndPrefersTheYear()
+    {
+        Assert.Equal(("Beaver", 2024), TitleMatch.CleanCatalogTitle("FR| Beaver (La Castrice) [EN] (2024)"));
+        Assert.Equal("stranger things", TitleMatch.CatalogKey("EN - Stranger Things S4"));
+        var idx = TitleMatch.BuildIndex(new[] { "EN - Dune (1984)", "Dune (2021)", "Other" }, s => s);
+        var hit = TitleMatch.MatchTrending(new[] { new TrendingTitle("Dune", 2021, 1), new TrendingTitle("Dune", null, 1), new TrendingTitle("Dune", null, 1) }, idx, s => TitleMatch.CatalogYear(s));
+        Assert.Equal(new[] { "Dune (2021)", "EN - Dune (1984)" }, hit);   // year-exact first, each entry claimed once
+    }
+
+    [Fact]
+    public void RedactionHidesCredentialsBeforeALogLeaves()
+    {
+        var r = Support.Redact("GET http://h:80/movie/alice/s3cret/12.mp4 and player_api.php?username=alice&password=s3cret");
+        Assert.DoesNotContain("alice", r);
+        Assert.DoesNotContain("s3cret", r);
+        Assert.Contains("/movie/***/***/12.mp4", r);
+        Assert.Equal(200, Support.Redact(new string('x', 500)).Length);
+    }
+
+    [Fact]
+    public void KidsProfileStopsAtBedtimeAndAtTheDailyLimit()
+    {
+        if (AppState.Profiles.Count == 0) AppState.AddPlaylist(new Playlist { Type = PlaylistType.M3uLocal, M3u = M3u, Name = "P" });
+        var me = AppState.ActiveProfile!;
+        var kid = new Profile { Name = "Kid2", IsKids = true };
+        AppState.SetProfiles(AppState.Profiles.Append(kid).ToList());
+        AppState.SwitchProfile(kid.Id);
+        try
+        {
+            AppState.UpdateSettings(s => { s.KidsBedtime = "9pm-7am"; s.KidsDailyLimitMin = 30; });
+            Assert.NotNull(Parental.BlockedReason(DateTime.Today.AddHours(22)));
+            Assert.NotNull(Parental.BlockedReason(DateTime.Today.AddHours(6)));
+            Assert.Equal("PG", AgePolicy.EffectiveLimit());
+            Assert.Null(Parental.BlockedReason(DateTime.Now.Date.AddHours(12)));
+            Parental.AddSeconds(30 * 60);
+            Assert.Equal("That's all for today", Parental.BlockedReason(DateTime.Now.Date.AddHours(12))!.Value.Item1);
+            AppState.SwitchProfile(me.Id);
+            Assert.Null(Parental.BlockedReason(DateTime.Today.AddHours(22)));   // only a Kids profile is limited
+        }
+        finally { AppState.UpdateSettings(s => { s.KidsBedtime = "off"; s.KidsDailyLimitMin = 0; }); AppState.SwitchProfile(me.Id); AppState.RemoveProfile(kid); }
+    }
+}
