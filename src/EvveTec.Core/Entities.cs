@@ -21,6 +21,11 @@ public sealed class Settings
     public bool StatsForNerds { get; set; }
     public string PreferredAudioLang { get; set; } = "";
     public string PreferredSubLang { get; set; } = "";
+    public string PlayerEngine { get; set; } = "auto";
+    public int SeekIntervalSec { get; set; } = 10;
+    public string DefaultAspectRatio { get; set; } = "contain";
+    public bool ConfirmBeforeExitPlayer { get; set; }
+    public string AutoUpdateInterval { get; set; } = "daily";
     // Downloads
     public VideoQuality DownloadQuality { get; set; } = VideoQuality.Auto;
     public int DownloadSpeedLimitKBps { get; set; }
@@ -47,6 +52,7 @@ public sealed class Settings
     public string? TmdbApiKey { get; set; }
     public string? TmdbApiKeyDefault { get; set; }
     public string? OmdbApiKeyDefault { get; set; }
+    public string? OmdbApiKey { get; set; }
     public bool AnalyticsEnabled { get; set; } = true;
 }
 
@@ -164,6 +170,7 @@ public sealed class Movie
     public string Name { get; set; } = "";
     public string? Logo { get; set; }
     public string? CategoryId { get; set; }
+    public List<string>? CategoryIds { get; set; }
     public string? Rating { get; set; }
     public string? Age { get; set; }
     public string? Added { get; set; }
@@ -177,6 +184,7 @@ public sealed class Series
     public string Name { get; set; } = "";
     public string? Logo { get; set; }
     public string? CategoryId { get; set; }
+    public List<string>? CategoryIds { get; set; }
     public string? Rating { get; set; }
     public string? Age { get; set; }
     public string? Plot { get; set; }
@@ -228,6 +236,7 @@ public sealed class VodInfo
     public string? CategoryId { get; set; }
     public string? ContainerExtension { get; set; }
     public string? DirectSource { get; set; }
+    public string? DownloadUrl { get; set; }
     public int? TmdbId { get; set; }
 }
 

@@ -89,10 +89,18 @@ public static class Xtream
         CategoryId = Util.Str(x, "category_id"), Added = Util.Str(x, "added"), Num = Int(Util.Str(x, "num")),
     };
 
+    /// <summary>The provider's category_ids list, or the single category_id where there is no list.</summary>
+    static List<string>? CatIds(JsonElement x)
+    {
+        var ids = Arr(Prop(x, "category_ids")).Select(v => v.ValueKind == JsonValueKind.String ? v.GetString() : v.GetRawText())
+            .Where(v => !string.IsNullOrEmpty(v)).Select(v => v!).ToList();
+        return ids.Count > 0 ? ids : Util.Str(x, "category_id") is { } one ? new() { one } : null;
+    }
+
     static Movie ToMovie(JsonElement x) => new()
     {
         Id = Util.Str(x, "stream_id") ?? "", Name = Util.Str(x, "name") ?? "",
-        Logo = Util.Nz(Util.Str(x, "stream_icon")), CategoryId = Util.Str(x, "category_id"),
+        Logo = Util.Nz(Util.Str(x, "stream_icon")), CategoryId = Util.Str(x, "category_id"), CategoryIds = CatIds(x),
         Rating = Util.Nz(Util.Str(x, "rating")), Age = Util.Nz(Util.Str(x, "age")), Added = Util.Str(x, "added"),
         ContainerExtension = Util.Nz(Util.Str(x, "container_extension")), DirectSource = Util.Nz(Util.Str(x, "direct_source")),
     };
@@ -100,7 +108,7 @@ public static class Xtream
     static Series ToSeries(JsonElement x) => new()
     {
         Id = Util.Str(x, "series_id") ?? "", Name = Util.Str(x, "name") ?? "",
-        Logo = Util.Nz(Util.Str(x, "cover")), CategoryId = Util.Str(x, "category_id"),
+        Logo = Util.Nz(Util.Str(x, "cover")), CategoryId = Util.Str(x, "category_id"), CategoryIds = CatIds(x),
         Rating = Util.Nz(Util.Str(x, "rating")), Age = Util.Nz(Util.Str(x, "age")),
         Plot = Util.Nz(Util.Str(x, "plot")), Genre = Util.Nz(Util.Str(x, "genre")),
         Cast = Util.Nz(Util.Str(x, "cast")), Director = Util.Nz(Util.Str(x, "director")),
@@ -143,6 +151,7 @@ public static class Xtream
             TmdbId = Int(Util.Str(info, "tmdb_id")) is > 0 and var t ? t : null,
             CategoryId = Util.Str(data, "category_id"),
             ContainerExtension = Util.Nz(Util.Str(data, "container_extension")), DirectSource = Util.Nz(Util.Str(data, "direct_source")),
+            DownloadUrl = MovieUrl(c, new Movie { Id = id, ContainerExtension = Util.Str(data, "container_extension") }).Item3,
         };
     }
 
