@@ -257,7 +257,7 @@ public sealed class LivePage : Grid
         if (upNext.Count > 0)
         {
             var panel = new StackPanel();
-            panel.Children.Add(Ui.SectionHeader("UP NEXT", action: "SEE ALL"));
+            panel.Children.Add(Ui.SectionHeader("UP NEXT", onAction: () => Nav.GoTab(Tab.Guide)));
             panel.Children.Add(Ui.Rule(p.BorderStrong, thickness: 2));
             foreach (var ev in upNext)
             {

@@ -226,7 +226,7 @@ public sealed class PersonPage : Grid
             stats.Children.Add(Ui.Card(Ui.VStack(3,
                 Ui.Text(n.ToString(), 21, "extra", track: -.02, align: TextAlignment.Center),
                 Ui.Text(label, 9, "extra", tone: p.TextSecondary, track: .11, align: TextAlignment.Center)),
-            bg: p.Surface1, radius: 16, padding: new Thickness(20, 14, 28, 14)));
+            bg: p.Surface1, radius: 16, pad: new Thickness(20, 14, 28, 14)));
         panel.Children.Add(stats);
 
         if (credits.KnownFor.Count > 0) panel.Children.Add(CreditRail("KNOWN FOR", credits.KnownFor));

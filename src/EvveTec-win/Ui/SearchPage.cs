@@ -9,7 +9,7 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using EvveTec.Core;
-using EvveTec.Core.Xtream;
+using static EvveTec.Core.Xtream;
 
 namespace EvveTec.Ui;
 
@@ -250,7 +250,7 @@ public sealed class SearchPage : Grid
             var width = Math.Floor((inner - 14.0 * (cols - 1)) / cols);
             cells.Clear();
             foreach (var item in sorted)
-                cells.Add(Widgets.PosterCard(item, width, onChange: () => Schedule(0)));
+                cells.Add(Widgets.PosterCard(item, width, onChanged: () => Schedule(0)));
             if (scroll.Content is StackPanel panel && panel.Children.OfType<ItemsRepeater>().FirstOrDefault()?.Layout
                     is UniformGridLayout g)
                 g.MinItemWidth = width;

@@ -201,7 +201,7 @@ public sealed class HomePage : Grid
 
 	private async void PlayHero(PosterItem hero)
 	{
-		if (hero.Kind is ContentKind.Channel or ContentKind.Movie)
+		if (hero.Kind is ContentKind.Live or ContentKind.Movie)
 		{
 			if (!string.IsNullOrEmpty(hero.Url))
 				Nav.OpenPlayer(new PlayTarget { Kind = hero.Kind, Id = hero.Id, Name = hero.Name, Url = hero.Url, Logo = hero.Logo, DownloadUrl = hero.DownloadUrl, ContainerExtension = hero.ContainerExtension });

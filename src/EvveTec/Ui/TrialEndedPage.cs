@@ -82,11 +82,11 @@ public sealed class TrialEndedPage : Grid
                 "subscribe on the website to turn Premium back on. The account also keeps your " +
                 "profiles, favourites and watch progress in sync."));
 
-            var create = Ui.PrimaryButton("CREATE ACCOUNT", onTap: () => Modal.Show(new AccountPanel(register: true)));
+            var create = Ui.PrimaryButton("CREATE ACCOUNT", onTap: () => Modal.Show(new AccountPanel(startWithSignup: true)));
             create.HorizontalAlignment = HorizontalAlignment.Stretch;
             col.Children.Add(create);
 
-            var signIn = Ui.OutlineButton("I ALREADY HAVE AN ACCOUNT", onTap: () => Modal.Show(new AccountPanel(register: false)));
+            var signIn = Ui.OutlineButton("I ALREADY HAVE AN ACCOUNT", onTap: () => Modal.Show(new AccountPanel(startWithSignup: false)));
             signIn.HorizontalAlignment = HorizontalAlignment.Stretch;
             col.Children.Add(signIn);
         }

@@ -35,8 +35,10 @@ public static class Ui
     }
 
     public static TextBlock Text(string text, double size, string weight = "semi", string? color = null, double trackingEm = 0,
-        int maxLines = 0, TextAlignment align = TextAlignment.Left)
+        int maxLines = 0, TextAlignment align = TextAlignment.Left, double? kerning = null, TextAlignment? alignment = null,
+        int? lines = null, double? sp = null, string? tone = null, double? track = null)
     {
+        trackingEm = kerning ?? sp ?? track ?? trackingEm; align = alignment ?? align; maxLines = lines ?? maxLines; color = tone ?? color;
         var tb = new TextBlock
         {
             Text = text,
@@ -82,7 +84,7 @@ public static class Ui
         ["audio"] = "\uE8D6", ["speed"] = "\uEC4A", ["star"] = "\uE734", ["warning"] = "\uE7BA", ["list"] = "\uEA37"
     };
 
-    public static FontIcon Icon(string name, double size, string? color = null, bool filled = false)
+    public static FontIcon Icon(string name, double size = 14, string? color = null, bool filled = false)
     {
         string glyph = name == "heart" ? (filled ? "\uEB52" : "\uEB51") : Glyphs.GetValueOrDefault(name, "\uE783");
         var fi = new FontIcon
@@ -111,7 +113,7 @@ public static class Ui
             Child = child
         };
 
-    public static Tap PrimaryButton(string label, string? icon = null, Action? onClick = null)
+    public static Tap PrimaryButton(string label, string? icon = null, Action? onClick = null, Action? onTap = null, Action? onPress = null)
     {
         var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 9, HorizontalAlignment = HorizontalAlignment.Center };
         if (icon != null) row.Children.Add(Icon(icon, 13, Theme.P.AccentText));
@@ -119,23 +121,28 @@ public static class Ui
 
         var b = new Tap(row) { Background = Theme.Brush(Theme.P.Accent), CornerRadius = new CornerRadius(999), Padding = new Thickness(26, 14, 26, 14) };
         b.Named(label);
+        onClick ??= onTap ?? onPress;
         if (onClick != null) b.Click += onClick;
         return b;
     }
 
-    public static Tap OutlineButton(string label, string? icon = null, Action? onClick = null, bool filledIcon = false)
+    public static Tap OutlineButton(string label, string? icon = null, Action? onClick = null, bool filledIcon = false,
+        Action? onTap = null, Action? onPress = null, bool active = false, bool primary = false, bool small = false)
     {
         var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 9, HorizontalAlignment = HorizontalAlignment.Center };
-        if (icon != null) row.Children.Add(Icon(icon, 14, Theme.P.TextPrimary, filledIcon));
-        if (!string.IsNullOrEmpty(label)) row.Children.Add(Text(label, 13, "extra", Theme.P.TextPrimary, 0.04));
+        string fg = primary ? Theme.P.AccentText : active ? Theme.P.Accent : Theme.P.TextPrimary;
+        if (icon != null) row.Children.Add(Icon(icon, small ? 12 : 14, fg, filledIcon || active));
+        if (!string.IsNullOrEmpty(label)) row.Children.Add(Text(label, small ? 11 : 13, "extra", fg, 0.04));
         var b = new Tap(row)
         {
-            BorderBrush = Theme.Brush(Theme.P.BorderStrong),
+            BorderBrush = Theme.Brush(primary || active ? Theme.P.Accent : Theme.P.BorderStrong),
             BorderThickness = new Thickness(1),
             CornerRadius = new CornerRadius(999),
-            Padding = new Thickness(22, 14, 22, 14)
+            Padding = small ? new Thickness(16, 9, 16, 9) : new Thickness(22, 14, 22, 14)
         };
+        if (primary) b.Background = Theme.Brush(Theme.P.Accent);
         b.Named(string.IsNullOrEmpty(label) ? (icon ?? "button") : label);
+        onClick ??= onTap ?? onPress;
         if (onClick != null) b.Click += onClick;
         return b;
     }
@@ -257,7 +264,7 @@ public static class Ui
     public static UIElement DownloadGlyph(EvveTec.Core.DownloadEntry? e, double iconSize, double ringSize)
     {
         var p = Theme.P;
-        if (e is { Status: EvveTec.Core.DownloadStatus.Downloading or EvveTec.Core.DownloadStatus.Queued })
+        if (e is { Status: EvveTec.Core.DownloadStatus.Downloading or EvveTec.Core.DownloadStatus.Paused })
         {
             var grid = new Grid { Width = ringSize, Height = ringSize };
             grid.Children.Add(new ProgressRing

@@ -477,7 +477,7 @@ public sealed class LibraryPage : Grid
                 ? item.Subtitle
                 : Catalog.PosterMeta(item);
 
-            cells.Add(Widgets.PosterCard(item, cardWidth: cardWidth, remove: null, onStatus: () => RebuildCells()));
+            cells.Add(Widgets.PosterCard(item, cardWidth, onChanged: () => RebuildCells()));
         }
 
         if (scroll.Content is StackPanel page && page.Children.OfType<ItemsRepeater>().FirstOrDefault()?.Layout is UniformGridLayout grid)

@@ -33,7 +33,7 @@ public static class Theme
         ("dark", "DARK"), ("light", "LIGHT"), ("high-contrast", "CONTRAST"),
     };
 
-    public static readonly (string Value, string Label, double Scale)[] TextSizes =
+    public static readonly (string key, string label, double scale)[] TextSizes =
     {
         ("small", "SMALL", 0.86), ("default", "DEFAULT", 1.0), ("large", "LARGE", 1.14), ("xl", "XL", 1.36),
     };

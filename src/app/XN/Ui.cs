@@ -26,7 +26,7 @@ public class Tap : Grid
         set { Children.Clear(); if (value != null) Children.Add(value); }
     }
 
-    public Tap(UIElement? content = null, double hoverOpacity = 0.82)
+    public Tap(UIElement? content = null, double hoverOpacity = 0.82, double? pressed = null)
     {
         restOpacity = 1;
         Background = new SolidColorBrush(Colors.Transparent); // hit-testable area
@@ -46,6 +46,8 @@ public class Tap : Grid
         PointerEntered += (_, _) => Opacity = hoverOpacity;
         PointerExited += (_, _) => Opacity = restOpacity;
         PointerCanceled += (_, _) => Opacity = restOpacity;
+        PointerPressed += (_, _) => Opacity = pressed ?? hoverOpacity;
+        PointerReleased += (_, _) => Opacity = hoverOpacity;
 
         Tapped += (_, e) => { e.Handled = true; Click?.Invoke(); };
         RightTapped += (_, e) => { e.Handled = true; RightClick?.Invoke(); };

@@ -363,7 +363,7 @@ public sealed class SettingsPage : Grid
             v => { Set(x => x.DefaultAspectRatio = v); RenderDetail(preserveScroll: true); }));
         s.Children.Add(Rows.Choice("Player engine", "Auto uses Windows' built-in player and switches to VLC for streams it can't open (some MKV, HEVC, AC3 or live TS). VLC always uses VLC. Applies the next time a title starts.", new[] { ("auto", "AUTO"), ("windows", "WINDOWS"), ("vlc", "VLC") }, S.PlayerEngine,
             v => { Set(x => x.PlayerEngine = v); RenderDetail(preserveScroll: true); }));
-        s.Children.Add(Rows.Choice("Video quality", "Caps the picture quality for streams from this server. Lower is smoother on a slow connection; Auto is 720p. Applies the next time a title starts. Other providers ignore it.", Quality.Options.Select(o => (o.Quality, o.Label)), S.VideoQuality,
+        s.Children.Add(Rows.Choice("Video quality", "Caps the picture quality for streams from this server. Lower is smoother on a slow connection; Auto is 720p. Applies the next time a title starts. Other providers ignore it.", Quality.Options.Select(o => (o.v, o.l)), S.VideoQuality,
             v => { Set(x => x.VideoQuality = v); RenderDetail(preserveScroll: true); }));
         s.Children.Add(Rows.Choice("Playback speed", "Live channels always play at 1.0×.", new[] { 0.5d, 0.75, 1.0, 1.25, 1.5, 2.0 }.Select(x => (x, $"{x:0.0#}×")),
             S.PlaybackSpeed, v => { if (Tier.Guard(Feature.PlaybackSpeed)) { Set(x => x.PlaybackSpeed = v); RenderDetail(preserveScroll: true); } }));
@@ -407,7 +407,7 @@ public sealed class SettingsPage : Grid
     void AppearancePane(StackPanel s)
     {
         s.Children.Add(Rows.Group("THEME"));
-        s.Children.Add(Rows.Choice("Theme", null, Theme.Themes.Select(t => (t.key, t.label)), S.Theme, v => Set(x => x.Theme = v)));
+        s.Children.Add(Rows.Choice("Theme", null, Theme.Themes.Select(t => (t.Value, t.Label)), S.Theme, v => Set(x => x.Theme = v)));
         s.Children.Add(Rows.Group("ACCENT COLOUR"));
         var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 14, Margin = new Thickness(0, 0, 0, 10) };
         foreach (var (key, hex, label, _) in Theme.Accents)
@@ -626,10 +626,10 @@ public sealed class SettingsPage : Grid
         s.Children.Add(Rows.CardOf(storage));
         s.Children.Add(Rows.Action("Save location", Downloads.DownloadsFolder + "\nNew downloads go here; existing ones stay where they are.", "CHANGE", () => _ = PickDownloadFolder()));
         s.Children.Add(Rows.Choice("Download quality", "Lower quality means a smaller file and less to send over a slow connection. Auto is 720p. Applies to downloads you start (or resume) from now on.",
-            Quality.Options.Select(o => (o.Quality, o.Label)), S.DownloadQuality,
+            Quality.Options.Select(o => (o.v, o.l)), S.DownloadQuality,
             v => { Set(x => x.DownloadQuality = v); RenderDetail(preserveScroll: true); }));
         s.Children.Add(Rows.Choice("Speed limit", "Caps how fast a download may transfer so it doesn't use your whole connection. Pause and resume a running download to apply a new limit.",
-            Quality.SpeedLimits.Select(o => (o.KBps, o.Label)), S.DownloadSpeedLimitKBps,
+            Quality.SpeedLimits.Select(o => (o.k, o.l)), S.DownloadSpeedLimitKBps,
             v => { Set(x => x.DownloadSpeedLimitKBps = v); RenderDetail(preserveScroll: true); }));
 
         if (entries.Any(e => e.Status is DownloadStatus.Downloading or DownloadStatus.Paused))
@@ -769,7 +769,7 @@ public sealed class SettingsPage : Grid
         }
         Nav.OpenPlayer(new PlayTarget
         {
-            Kind = e.Kind == DownloadKind.Movie ? ContentKind.Vod : ContentKind.Series,
+            Kind = e.Kind == DownloadKind.Movie ? ContentKind.Movie : ContentKind.Episode,
             Id = e.Id,
             Name = e.Name,
             Url = e.Url,
