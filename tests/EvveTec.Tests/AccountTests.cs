@@ -36,6 +36,26 @@ public class AccountTests(StandIns s)
     }
 
     [Fact]
+    public async Task PhonePairingSignsThisDeviceInOnceApproved()
+    {
+        var pairing = await Account.StartPairing();
+        Assert.Matches("^[A-Z2-9]{3}-[A-Z2-9]{3}$", pairing!.DisplayCode);
+        using var http = new HttpClient();
+        var login = await http.PostAsync(s.Url + "/api/pair/login", new StringContent(JsonSerializer.Serialize(new
+            { email = "sync@example.com", password = "pw-correct-1", deviceId = "phone-1", deviceName = "Phone", platform = "ios" }), Encoding.UTF8, "application/json"));
+        var phoneToken = Util.Str(JsonDocument.Parse(await login.Content.ReadAsStringAsync()).RootElement, "token")!;
+        var wait = Account.WaitForPairing(pairing, CancellationToken.None);
+        using var approve = new HttpRequestMessage(HttpMethod.Post, s.Url + "/api/pair/approve")
+            { Content = new StringContent(JsonSerializer.Serialize(new { code = pairing.Code }), Encoding.UTF8, "application/json") };
+        approve.Headers.Add("x-device-token", phoneToken);
+        Assert.True((await http.SendAsync(approve)).IsSuccessStatusCode);
+        Assert.True(await wait);
+        Assert.Equal("sync@example.com", Account.Email);
+        Account.SignOut();
+        Assert.False(await Account.WaitForPairing(new Account.Pairing { Code = "ZZZZZZ", Secret = "x" }, CancellationToken.None));
+    }
+
+    [Fact]
     public async Task SyncRoundTripAcrossDevices()
     {
         using var http = new HttpClient();

@@ -111,4 +111,18 @@ public class OfflineTests
         }
         finally { AppState.UpdateSettings(s => { s.KidsBedtime = "off"; s.KidsDailyLimitMin = 0; }); AppState.SwitchProfile(me.Id); AppState.RemoveProfile(kid); }
     }
+
+    [Fact]
+    public void PlayerRulesForQualityAndTrackLanguages()
+    {
+        const string vod = "http://h/movie/u/p/1.mkv";
+        Assert.Equal(vod + "?quality=720", Quality.WithPlaybackQuality(vod, VideoQuality.P720));
+        Assert.Equal("http://h/live/u/p/1.ts", Quality.WithPlaybackQuality("http://h/live/u/p/1.ts", VideoQuality.P720));
+        Assert.Equal(vod + "?download=1&quality=480&limit=512", Quality.WithDownloadParams(vod + "?download=1", VideoQuality.P480, 512));
+        Assert.Equal(vod, Quality.WithDownloadParams(vod, VideoQuality.P480, 512));          // only download URLs
+        Assert.Equal("http://h/downloadinfo/movie/u/p/1.mkv", Quality.DownloadInfoUrl(vod + "?download=1", VideoQuality.Auto));
+        Assert.Equal(("de", "ja", "", "fr"), (Languages.Norm("ger"), Languages.Norm("jpn_0"), Languages.Norm("xx"), Languages.FromLabel("Track 2 - French")));
+        Languages.Remember("episode:1", "series:9", audio: "ja");
+        Assert.Equal("ja", Languages.Get("series:9")!.Audio);
+    }
 }

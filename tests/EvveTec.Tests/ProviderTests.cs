@@ -104,6 +104,18 @@ public class ProviderTests(StandIns s)
     }
 
     [Fact]
+    public async Task LibraryCategoriesListTheirOwnTitles()
+    {
+        var cats = await Xtream.FetchVodCategories(Creds);
+        var films = await Xtream.FetchVodStreams(Creds, cats[0].Id);
+        Assert.NotEmpty(films);
+        Assert.All(films, m => Assert.Contains(cats[0].Id, m.CategoryIds));
+        var shows = await Xtream.FetchSeries(Creds, (await Xtream.FetchSeriesCategories(Creds))[0].Id);
+        Assert.NotEmpty(shows);
+        Assert.Equal(8, (await Catalog.Get(Creds, force: true)).Movies.Count);
+    }
+
+    [Fact]
     public async Task DownloadFinishesOnDiskAndAPausedOneResumes()
     {
         var (url, ext, dl) = Xtream.MovieUrl(Creds, new Movie { Id = "102", Name = "The Paper Kite", ContainerExtension = "mp4" });
