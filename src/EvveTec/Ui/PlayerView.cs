@@ -92,7 +92,7 @@ public sealed partial class PlayerView : Grid
         // ---- top bar: back, title, favourite
         title = Ui.Text(target.Name, 18, "extra", "#f3f2f2", kerning: -0.02, maxLines: 1);
         subtitle = Ui.Text(SubtitleText(), 11, "semi", "rgba(243,242,242,0.6)", kerning: 0.06, maxLines: 1);
-        var back = Ui.RoundButton(Ui.Icon("back", 15, "#f3f2f2"), "Back", 42, Close);
+        var back = Ui.RoundButton(Ui.Icon("back", 15, "#f3f2f2"), "Back", 42, AskClose);
         var top = new Grid
         {
             Background = Gradient(180, "rgba(0,0,0,0.75)", "rgba(0,0,0,0)"),
@@ -1131,7 +1131,7 @@ public sealed partial class PlayerView : Grid
                 }
                 else
                 {
-                    Close();
+                    AskClose();
                 }
                 break;
             default:
@@ -1346,6 +1346,13 @@ public sealed partial class PlayerView : Grid
         var next = target.Next;
         Close();
         Nav.OpenPlayer(next);
+    }
+
+    /// <summary>Back and Escape: asks first when the setting says so.</summary>
+    void AskClose()
+    {
+        if (S.ConfirmBeforeExitPlayer) { Modal.Confirm("Stop watching", "Close “" + target.Name + "”?", "EXIT", Close); }
+        else { Close(); }
     }
 
     void Close()
