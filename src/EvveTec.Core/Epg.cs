@@ -10,15 +10,9 @@ public static class Epg
     /// <summary>Now, next and the short guide of one live stream.</summary>
     public static async Task<NowNext> FetchNowNext(XtreamCreds c, string streamId, int limit = 6)
     {
-        var url = $"{c.Host}/player_api.php?username={Uri.EscapeDataString(c.User)}&password={Uri.EscapeDataString(c.Pass)}" +
-                  $"&action=get_short_epg&stream_id={Uri.EscapeDataString(streamId)}&limit={limit}";
-        using var cts = new CancellationTokenSource(15000);
-        using var res = await Xtream.Http.GetAsync(url, cts.Token);
-        if (!res.IsSuccessStatusCode) throw new Exception($"HTTP {(int)res.StatusCode}");
-        using var doc = JsonDocument.Parse(await res.Content.ReadAsStringAsync(cts.Token));
+        var j = await Xtream.Get(Xtream.Api(c, "get_short_epg", new() { ["stream_id"] = streamId, ["limit"] = limit.ToString(CultureInfo.InvariantCulture) }), 15000);
         var all = new List<EpgEvent>();
-        if (doc.RootElement.ValueKind == JsonValueKind.Object && doc.RootElement.TryGetProperty("epg_listings", out var list)
-            && list.ValueKind == JsonValueKind.Array)
+        if (j.ValueKind == JsonValueKind.Object && j.TryGetProperty("epg_listings", out var list) && list.ValueKind == JsonValueKind.Array)
             foreach (var e in list.EnumerateArray())
             {
                 if (!long.TryParse(Util.Str(e, "start_timestamp"), out var start) || !long.TryParse(Util.Str(e, "stop_timestamp"), out var stop)) continue;

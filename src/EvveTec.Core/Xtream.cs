@@ -27,7 +27,7 @@ public static class Xtream
         return h.TrimEnd('/');
     }
 
-    static string Api(XtreamCreds c, string? action, Dictionary<string, string?>? q = null)
+    internal static string Api(XtreamCreds c, string? action, Dictionary<string, string?>? q = null)
     {
         var url = $"{c.Host}/player_api.php?username={Uri.EscapeDataString(c.User)}&password={Uri.EscapeDataString(c.Pass)}";
         if (action != null) url += "&action=" + action;
@@ -37,7 +37,7 @@ public static class Xtream
         return url;
     }
 
-    static async Task<JsonElement> Get(string url, int timeoutMs)
+    internal static async Task<JsonElement> Get(string url, int timeoutMs)
     {
         using var cts = new CancellationTokenSource(timeoutMs);
         using var res = await Http.GetAsync(url, cts.Token);
