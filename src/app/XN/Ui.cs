@@ -46,8 +46,11 @@ public class Tap : Grid
         PointerEntered += (_, _) => Opacity = hoverOpacity;
         PointerExited += (_, _) => Opacity = restOpacity;
         PointerCanceled += (_, _) => Opacity = restOpacity;
-        PointerPressed += (_, _) => Opacity = pressed ?? hoverOpacity;
-        PointerReleased += (_, _) => Opacity = hoverOpacity;
+        if (pressed is { } down)
+        {
+            PointerPressed += (_, _) => Opacity = down;
+            PointerReleased += (_, _) => Opacity = hoverOpacity;
+        }
 
         Tapped += (_, e) => { e.Handled = true; Click?.Invoke(); };
         RightTapped += (_, e) => { e.Handled = true; RightClick?.Invoke(); };
