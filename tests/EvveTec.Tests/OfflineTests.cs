@@ -9,6 +9,16 @@ public class OfflineTests
     const string M3u = "#EXTM3U\n#EXTINF:-1 tvg-id=\"news.uk\" tvg-logo=\"http://logo/n.png\" group-title=\"News\",News One\nhttp://example.invalid/1.ts\n" +
                        "#EXTINF:-1,Second News\nhttp://example.invalid/2.ts\n#EXTINF:-1 group-title=\"Sport\",Match\n#EXTVLCOPT:foo\nhttp://example.invalid/3.ts\n";
 
+    /// <summary>The active profile (a first one is made with a playlist if needed) and a new Kids profile beside it.</summary>
+    static (Profile, Profile) WithKidsProfile(string name)
+    {
+        if (AppState.Profiles.Count == 0) AppState.AddPlaylist(new Playlist { Type = PlaylistType.M3uLocal, M3u = M3u, Name = "P" });
+        var kid = new Profile { Name = name, IsKids = true };
+        var me = AppState.ActiveProfile!;
+        AppState.SetProfiles(AppState.Profiles.Append(kid).ToList());
+        return (me, kid);
+    }
+
     [Fact]
     public void M3uParsingKeepsGroupsLogosAndUrls()
     {
@@ -37,10 +47,7 @@ public class OfflineTests
     [Fact]
     public void EachProfileKeepsItsOwnFavouritesAndResume()
     {
-        if (AppState.Profiles.Count == 0) AppState.AddPlaylist(new Playlist { Type = PlaylistType.M3uLocal, M3u = M3u, Name = "P" });
-        var me = AppState.ActiveProfile!;
-        var kid = new Profile { Name = "Kid", IsKids = true };
-        AppState.SetProfiles(AppState.Profiles.Append(kid).ToList());
+        var (me, kid) = WithKidsProfile("Kid");
         AppState.ToggleFavorite(new FavoriteEntry { Key = AppState.KeyOf(ContentKind.Movie, "m1"), Kind = ContentKind.Movie, Id = "m1", Name = "M1" });
         AppState.SaveResume(new ResumePoint { Key = "movie:m1", Kind = ContentKind.Movie, Id = "m1", PositionMs = 60_000 });
         AppState.SwitchProfile(kid.Id);
@@ -92,10 +99,7 @@ public class OfflineTests
     [Fact]
     public void KidsProfileStopsAtBedtimeAndAtTheDailyLimit()
     {
-        if (AppState.Profiles.Count == 0) AppState.AddPlaylist(new Playlist { Type = PlaylistType.M3uLocal, M3u = M3u, Name = "P" });
-        var me = AppState.ActiveProfile!;
-        var kid = new Profile { Name = "Kid2", IsKids = true };
-        AppState.SetProfiles(AppState.Profiles.Append(kid).ToList());
+        var (me, kid) = WithKidsProfile("Kid2");
         AppState.SwitchProfile(kid.Id);
         try
         {
