@@ -200,7 +200,7 @@ public sealed class Episode
     public string Id { get; set; } = "";
     public string Name { get; set; } = "";
     public int SeasonNumber { get; set; }
-    public int EpisodeNum { get; set; }
+    public int? EpisodeNum { get; set; }
     public string? ContainerExtension { get; set; }
     public string? DirectSource { get; set; }
     public string? Plot { get; set; }

@@ -7,7 +7,7 @@ namespace EvveTec.Core;
 public static class Util
 {
     /// <summary>The string, or null when it is null, empty or blank.</summary>
-    public static string? Nz(string? s) => string.IsNullOrWhiteSpace(s) ? null : s;
+    public static string? Nz(this string? s) => string.IsNullOrWhiteSpace(s) ? null : s;
 
     /// <summary>A JSON property as text: strings as they are, numbers as written, booleans as
     /// "true"/"false"; null when missing, null or not a scalar.</summary>

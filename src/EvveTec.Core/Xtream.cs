@@ -175,7 +175,7 @@ public static class Xtream
                     {
                         Id = Util.Str(e, "id") ?? "", Name = Util.Str(e, "title") ?? "",
                         SeasonNumber = Int(Util.Str(e, "season")) is > 0 and var sn ? sn : n,
-                        EpisodeNum = Int(Util.Str(e, "episode_num")),
+                        EpisodeNum = int.TryParse(Util.Str(e, "episode_num"), out var en) ? en : null,
                         ContainerExtension = Util.Nz(Util.Str(e, "container_extension")),
                         DirectSource = Util.Nz(Util.Str(e, "direct_source")),
                         Plot = Util.Nz(Util.Str(info, "plot")), Image = Util.Nz(Util.Str(info, "movie_image")),

@@ -245,13 +245,6 @@ public sealed class OnboardingPage : Grid
             var t = Field.Text("Playlist text", "#EXTM3U …", pasteText, true);
             t.TextChanged += (_, _) => pasteText = t.Text;
             p.Children.Add(Field.Labeled("PLAYLIST", t));
-            // A local .m3u file is read into the same box and kept as a local playlist.
-            p.Children.Add(Ui.OutlineButton("OPEN M3U FILE", "folder", async () =>
-            {
-                var picker = new Windows.Storage.Pickers.FileOpenPicker { FileTypeFilter = { ".m3u", ".m3u8" } };
-                WinRT.Interop.InitializeWithWindow.Initialize(picker, WinRT.Interop.WindowNative.GetWindowHandle(App.MainWindowRef));
-                if (await picker.PickSingleFileAsync() is { } file) t.Text = await System.IO.File.ReadAllTextAsync(file.Path);
-            }));
         }
 
         if (error != null)

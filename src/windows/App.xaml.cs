@@ -8,6 +8,9 @@ public partial class App : Application
     /// <summary>The main window, for pickers and other calls that need it.</summary>
     public static MainWindow? MainWindowRef { get; private set; }
 
+    /// <summary>The main window's AppWindow (full screen and back), while it is open.</summary>
+    public static Microsoft.UI.Windowing.AppWindow? MainAppWindow => MainWindowRef?.AppWindow;
+
     public App()
     {
         InitializeComponent();

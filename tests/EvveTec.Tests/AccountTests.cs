@@ -126,7 +126,8 @@ public class AccountTests(StandIns s)
         var upgrade = 0;
         Tier.UpgradeRequested += () => upgrade++;
         Assert.False(Tier.Guard(Feature.Search));
-        Assert.Equal(1, upgrade);
+        Assert.True(Tier.DownloadBlocked());
+        Assert.Equal(2, upgrade);
         Assert.NotNull(Tier.BannerAd());
     }
 

@@ -68,6 +68,7 @@ public static class DownloadActions
     {
         if (existing == null)
         {
+            if (Tier.DownloadBlocked()) return;
             Downloads.Start(make());
             return;
         }

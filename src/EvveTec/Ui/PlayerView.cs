@@ -1086,7 +1086,7 @@ public sealed partial class PlayerView : Grid
 
     void ToggleFullscreen()
     {
-        var aw = App.MainWindowRef?.AppWindow;
+        var aw = App.MainAppWindow;
         if (aw == null) { return; }
         aw.SetPresenter(aw.Presenter.Kind == AppWindowPresenterKind.FullScreen
             ? AppWindowPresenterKind.Default
@@ -1125,7 +1125,7 @@ public sealed partial class PlayerView : Grid
                 if (target.Next != null) { PlayNext(); }
                 break;
             case VirtualKey.Escape:
-                if (App.MainWindowRef?.AppWindow?.Presenter.Kind == AppWindowPresenterKind.FullScreen)
+                if (App.MainAppWindow?.Presenter.Kind == AppWindowPresenterKind.FullScreen)
                 {
                     ToggleFullscreen();
                 }
@@ -1359,7 +1359,7 @@ public sealed partial class PlayerView : Grid
     {
         if (closed) { return; }
         SaveProgress(false);
-        if (App.MainWindowRef?.AppWindow?.Presenter.Kind == AppWindowPresenterKind.FullScreen)
+        if (App.MainAppWindow?.Presenter.Kind == AppWindowPresenterKind.FullScreen)
         {
             ToggleFullscreen();
         }

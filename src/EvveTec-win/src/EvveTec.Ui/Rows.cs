@@ -50,7 +50,7 @@ public static class Rows
         grid.Children.Add(Head(label, hint));
         var sw = new ToggleSwitch { IsOn = value, IsEnabled = enabled, OnContent = "", OffContent = "", MinWidth = 0, VerticalAlignment = VerticalAlignment.Center };
         Microsoft.UI.Xaml.Automation.AutomationProperties.SetName(sw, label);
-        sw.Toggled += (_, _) => { if (sw.IsOn != value) onChange(sw.IsOn); };
+        sw.Toggled += (_, _) => { if (sw.IsOn != value) onChange(value = sw.IsOn); };
         Grid.SetColumn(sw, 1);
         grid.Children.Add(sw);
         return Card(grid);

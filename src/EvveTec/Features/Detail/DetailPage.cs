@@ -216,7 +216,7 @@ public sealed class DetailPage : Grid
         return new DownloadEntry
         {
             Kind = DownloadKind.Episode, Id = ep.Id, Name = target.Name + " - " + ep.Name,
-            Logo = target.Logo, ParentId = target.Id, ContainerExtension = ext, Url = Util.Nz(dl) ?? url, SeasonNumber = ep.SeasonNumber, EpisodeNumber = ep.EpisodeNum,
+            Logo = target.Logo, ParentId = target.Id, ContainerExtension = ext, Url = dl.Nz() ?? url, SeasonNumber = ep.SeasonNumber, EpisodeNumber = ep.EpisodeNum,
         };
     }
     private DownloadEntry MakeMovieDownload()
@@ -225,7 +225,7 @@ public sealed class DetailPage : Grid
         return new DownloadEntry
         {
             Kind = DownloadKind.Movie, Id = target.Id, Name = target.Name,
-            Logo = target.Logo, ContainerExtension = ext, Url = Util.Nz(vod?.DownloadUrl) ?? url,
+            Logo = target.Logo, ContainerExtension = ext, Url = vod?.DownloadUrl.Nz() ?? url,
         };
     }
     private Episode? HeaderEpisode()
@@ -305,7 +305,7 @@ public sealed class DetailPage : Grid
         var rel = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 12 };
         var resEp = ResumeEpisode(); var resMs = ResumeMovieMs(); string lab;
         if (!IsSeries) lab = resMs is not null ? "RESUME" : "PLAY";
-        else lab = resEp is null ? "PLAY S1 E1" : $"RESUME S{resEp.Value.Season} E{resEp.Value.Ep.EpisodeNum.ToString()}";
+        else lab = resEp is null ? "PLAY S1 E1" : $"RESUME S{resEp.Value.Season} E{resEp.Value.Ep.EpisodeNum?.ToString() ?? "?"}";
         var play = Ui.PrimaryButton(lab, "play", PlayPrimary);
         if (IsSeries && resEp is null && ActiveEpisodes.Count == 0) play.Opacity = 0.45; // no episodes yet — PlayPrimary no-ops until then
         rel.Children.Add(play);
@@ -443,7 +443,7 @@ public sealed class DetailPage : Grid
             row.ColumnDefinitions.Add(new());
             row.ColumnDefinitions.Add(new() { Width = GridLength.Auto });
             row.ColumnDefinitions.Add(new() { Width = GridLength.Auto });
-            var num = Ui.Text(ep.EpisodeNum.ToString(), 13, "extra", P.TextTertiary, align: TextAlignment.Left); num.VerticalAlignment = VerticalAlignment.Center; row.Children.Add(num);
+            var num = Ui.Text(ep.EpisodeNum?.ToString() ?? "?", 13, "extra", P.TextTertiary, align: TextAlignment.Left); num.VerticalAlignment = VerticalAlignment.Center; row.Children.Add(num);
             const int epThW = 132, epThH = 74; // episode thumbnail size.
             Grid thumb = new() { Width = epThW, Height = epThH, CornerRadius = new(10) };
             thumb.Children.Add(Ui.Placeholder(epThW, epThH, 10));

@@ -36,6 +36,10 @@ public sealed class SettingsPage : Grid
         "resume.json", "hidden.json", "search-history.json", "stats.json", "track-prefs.json",
     ];
 
+    /// <summary>BackupFiles and, among <paramref name="names"/>, each profile's favourites and progress (favorites-&lt;id&gt;.json, resume-&lt;id&gt;.json).</summary>
+    static IEnumerable<string> WithProfileFiles(IEnumerable<string> names) =>
+        BackupFiles.Concat(names.Where(n => System.Text.RegularExpressions.Regex.IsMatch(n, @"^(favorites|resume)-\w+\.json$")));
+
     bool downloadsUnlocked, advancedUnlocked, playlistsUnlocked, parentalUnlocked;
 
     Pane pane = Pane.Playback;
@@ -952,7 +956,7 @@ public sealed class SettingsPage : Grid
                 return;
             }
             var files = new Dictionary<string, JsonElement>();
-            foreach (var name in BackupFiles)
+            foreach (var name in WithProfileFiles(Directory.GetFiles(Store.Root).Select(f => Path.GetFileName(f))))
             {
                 var path = Path.Combine(Store.Root, name);
                 if (File.Exists(path))
@@ -983,7 +987,7 @@ public sealed class SettingsPage : Grid
             var json = await File.ReadAllTextAsync(file.Path);
             using var doc = JsonDocument.Parse(json);
             var restored = 0;
-            foreach (var name in BackupFiles)
+            foreach (var name in WithProfileFiles(doc.RootElement.EnumerateObject().Select(p => p.Name)))
             {
                 if (!doc.RootElement.TryGetProperty(name, out var val))
                 {
