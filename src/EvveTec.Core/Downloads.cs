@@ -162,9 +162,7 @@ public static class Downloads {
             var url = Quality.WithDownloadParams(e.Url, s.DownloadQuality, s.DownloadSpeedLimitKBps);
             if (e.EstimatedBytes == 0 && Quality.DownloadInfoUrl(url, s.DownloadQuality) is { } info) {
                 try {
-                    using var ic = new CancellationTokenSource(8000);
-                    using var doc = System.Text.Json.JsonDocument.Parse(await Xtream.Http.GetStringAsync(info, ic.Token));
-                    e.EstimatedBytes = long.TryParse(Util.Str(doc.RootElement, "size"), out var est) ? est : 0;
+                    e.EstimatedBytes = long.TryParse(Util.Str(await Xtream.Get(info, 8000), "size"), out var est) ? est : 0;
                 } catch { /* the estimate is optional */ }
             }
             long have = File.Exists(part) ? new FileInfo(part).Length : 0;

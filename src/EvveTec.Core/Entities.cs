@@ -1,5 +1,3 @@
-using System.Text.Json.Serialization;
-
 namespace EvveTec.Core;
 
 /// <summary>Everything the user can set, saved as settings.json.</summary>
@@ -65,7 +63,6 @@ public sealed class Playlist
     public XtreamCreds? Creds { get; set; }
     public string? Url { get; set; }
     public string? M3u { get; set; }
-    public long AddedAt { get; set; } = Util.NowMs();
 }
 
 public sealed class Profile
@@ -89,7 +86,6 @@ public sealed class FavoriteEntry
     public string? Logo { get; set; }
     public string? Url { get; set; }
     public string? ParentId { get; set; }
-    public string? ContainerExtension { get; set; }
     public long AddedAt { get; set; }
 }
 
@@ -104,7 +100,6 @@ public sealed class ResumePoint
     public string? ParentId { get; set; }
     public int? SeasonNumber { get; set; }
     public int? EpisodeNumber { get; set; }
-    public string? ContainerExtension { get; set; }
     public long PositionMs { get; set; }
     public long? DurationMs { get; set; }
     public bool Completed { get; set; }
@@ -129,7 +124,6 @@ public sealed class HiddenEntry
     public ContentKind Kind { get; set; }
     public string Id { get; set; } = "";
     public string Name { get; set; } = "";
-    public string? Logo { get; set; }
     public long HiddenAt { get; set; }
 }
 
@@ -161,7 +155,6 @@ public sealed class Channel
     public string? CategoryId { get; set; }
     public string? DirectUrl { get; set; }
     public string? Added { get; set; }
-    public int Num { get; set; }
 }
 
 public sealed class Movie
@@ -206,13 +199,11 @@ public sealed class Episode
     public string? Plot { get; set; }
     public string? Image { get; set; }
     public int? DurationSecs { get; set; }
-    public string? Duration { get; set; }
 }
 
 public sealed class SeriesSeason
 {
     public int SeasonNumber { get; set; }
-    public string Name { get; set; } = "";
     public List<Episode> Episodes { get; set; } = new();
 }
 
@@ -227,17 +218,10 @@ public sealed class VodInfo
     public string? Genre { get; set; }
     public string? ReleaseDate { get; set; }
     public string? Rating { get; set; }
-    public string? Age { get; set; }
-    public string? Duration { get; set; }
     public int? DurationSecs { get; set; }
-    public string? Backdrop { get; set; }
-    public string? Cover { get; set; }
-    public string? Trailer { get; set; }
-    public string? CategoryId { get; set; }
     public string? ContainerExtension { get; set; }
     public string? DirectSource { get; set; }
     public string? DownloadUrl { get; set; }
-    public int? TmdbId { get; set; }
 }
 
 /// <summary>One programme of a channel's guide; times in Unix ms.</summary>
@@ -253,7 +237,6 @@ public sealed class EpgEvent
 public sealed class NowNext
 {
     public EpgEvent? Now { get; set; }
-    public EpgEvent? Next { get; set; }
     public List<EpgEvent> All { get; set; } = new();
 }
 
@@ -306,7 +289,6 @@ public sealed class UpdateInfo
     public string Url { get; set; } = "";
     public string? Notes { get; set; }
     public bool Required { get; set; }
-    public string? Sha256 { get; set; }
 }
 
 /// <summary>What the user typed on the onboarding form.</summary>

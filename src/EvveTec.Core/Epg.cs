@@ -25,8 +25,7 @@ public static class Epg
         all = all.OrderBy(e => e.Start).ToList();
         var now = Util.NowMs();
         var cur = all.FirstOrDefault(e => e.Start <= now && now < e.End);
-        var next = all.FirstOrDefault(e => e.Start >= (cur?.End ?? now));
-        return new NowNext { Now = cur, Next = next, All = all };
+        return new NowNext { Now = cur, All = all };
     }
 
     /// <summary>Xtream sends titles base64-encoded; plain text passes through.</summary>

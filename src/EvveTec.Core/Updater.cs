@@ -1,6 +1,4 @@
 using System.Diagnostics;
-using System.Security.Cryptography;
-using System.Text.Json;
 
 namespace EvveTec.Core;
 
@@ -16,19 +14,12 @@ public static class Updater
     {
         try
         {
-            using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(10));
-            var url = $"{BaseUrl()}/api/app-update?platform=windows&version={Current.ToString(3)}";
-            using var res = await Xtream.Http.GetAsync(url, cts.Token);
-            if (!res.IsSuccessStatusCode) return null;
-            using var doc = JsonDocument.Parse(await res.Content.ReadAsStringAsync(cts.Token));
-            var j = doc.RootElement;
+            var j = await Xtream.Get($"{BaseUrl()}/api/app-update?platform=windows&version={Current.ToString(3)}", 10000);
             if (!Version.TryParse(Util.Str(j, "latest"), out var latest) || latest <= Current) return null;
-            var required = Util.Str(j, "required") == "true"
-                || (Version.TryParse(Util.Str(j, "minimum"), out var min) && Current < min);
             return new UpdateInfo
             {
                 Latest = latest.ToString(), Url = Util.Str(j, "url") ?? "", Notes = Util.Nz(Util.Str(j, "notes")),
-                Required = required, Sha256 = Util.Nz(Util.Str(j, "sha256")),
+                Required = Util.Str(j, "required") == "true",
             };
         }
         catch (Exception e) { Store.Log("update check failed: " + e.Message); return null; }
@@ -39,8 +30,8 @@ public static class Updater
         OperatingSystem.IsWindows() && Uri.TryCreate(u.Url, UriKind.Absolute, out var uri)
         && (uri.AbsolutePath.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) || uri.AbsolutePath.EndsWith(".msi", StringComparison.OrdinalIgnoreCase));
 
-    /// <summary>Downloads the installer into %TEMP%\EvveTec-update with progress (0..1), checks its SHA-256
-    /// when the server gave one, then starts it and closes the app so it can replace the files.</summary>
+    /// <summary>Downloads the installer into %TEMP%\EvveTec-update with progress (0..1), then starts it
+    /// and closes the app so it can replace the files.</summary>
     public static async Task DownloadAndInstall(UpdateInfo u, IProgress<double>? progress, CancellationToken ct)
     {
         var dir = Path.Combine(Path.GetTempPath(), "EvveTec-update");
@@ -60,16 +51,6 @@ public static class Updater
                 await outp.WriteAsync(buf.AsMemory(0, n), ct);
                 done += n;
                 if (total > 0) progress?.Report((double)done / total);
-            }
-        }
-        if (u.Sha256 is { } want)
-        {
-            await using var fs = File.OpenRead(file);
-            var got = Convert.ToHexString(await SHA256.HashDataAsync(fs, ct));
-            if (!got.Equals(want, StringComparison.OrdinalIgnoreCase))
-            {
-                File.Delete(file);
-                throw new Exception("The download didn't match the published installer.");
             }
         }
         progress?.Report(1);

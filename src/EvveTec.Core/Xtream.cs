@@ -86,7 +86,7 @@ public static class Xtream
     {
         Id = Util.Str(x, "stream_id") ?? "", Name = Util.Str(x, "name") ?? "",
         Logo = Util.Nz(Util.Str(x, "stream_icon")), EpgChannelId = Util.Nz(Util.Str(x, "epg_channel_id")),
-        CategoryId = Util.Str(x, "category_id"), Added = Util.Str(x, "added"), Num = Int(Util.Str(x, "num")),
+        CategoryId = Util.Str(x, "category_id"), Added = Util.Str(x, "added"),
     };
 
     /// <summary>The provider's category_ids list, or the single category_id where there is no list.</summary>
@@ -136,20 +136,14 @@ public static class Xtream
         var j = await Get(Api(c, "get_vod_info", new() { ["vod_id"] = id }), timeoutMs);
         var info = Prop(j, "info"); var data = Prop(j, "movie_data");
         if (info.ValueKind != JsonValueKind.Object && data.ValueKind != JsonValueKind.Object) return null;
-        var backdrop = Prop(info, "backdrop_path");
         return new VodInfo
         {
             Plot = Util.Nz(Util.Str(info, "plot") ?? Util.Str(info, "description")),
             Cast = Util.Nz(Util.Str(info, "cast") ?? Util.Str(info, "actors")),
             Director = Util.Nz(Util.Str(info, "director")), Genre = Util.Nz(Util.Str(info, "genre")),
             ReleaseDate = Util.Nz(Util.Str(info, "releasedate") ?? Util.Str(info, "release_date")),
-            Rating = Util.Nz(Util.Str(info, "rating")), Age = Util.Nz(Util.Str(info, "age")),
-            Duration = Util.Nz(Util.Str(info, "duration")),
+            Rating = Util.Nz(Util.Str(info, "rating")),
             DurationSecs = Int(Util.Str(info, "duration_secs")) is > 0 and var d ? d : null,
-            Backdrop = Arr(backdrop).Select(b => b.ValueKind == JsonValueKind.String ? b.GetString() : null).FirstOrDefault(b => !string.IsNullOrEmpty(b)),
-            Cover = Util.Nz(Util.Str(info, "movie_image")), Trailer = Util.Nz(Util.Str(info, "youtube_trailer")),
-            TmdbId = Int(Util.Str(info, "tmdb_id")) is > 0 and var t ? t : null,
-            CategoryId = Util.Str(data, "category_id"),
             ContainerExtension = Util.Nz(Util.Str(data, "container_extension")), DirectSource = Util.Nz(Util.Str(data, "direct_source")),
             DownloadUrl = MovieUrl(c, new Movie { Id = id, ContainerExtension = Util.Str(data, "container_extension") }).Item3,
         };
@@ -161,7 +155,6 @@ public static class Xtream
         var j = await Get(Api(c, "get_series_info", new() { ["series_id"] = id }), timeoutMs);
         var s = ToSeries(Prop(j, "info"));
         s.Id = id;
-        var names = Arr(Prop(j, "seasons")).ToDictionary(x => Int(Util.Str(x, "season_number")), x => Util.Str(x, "name"));
         var seasons = new List<SeriesSeason>();
         var eps = Prop(j, "episodes");
         if (eps.ValueKind == JsonValueKind.Object)
@@ -179,31 +172,26 @@ public static class Xtream
                         ContainerExtension = Util.Nz(Util.Str(e, "container_extension")),
                         DirectSource = Util.Nz(Util.Str(e, "direct_source")),
                         Plot = Util.Nz(Util.Str(info, "plot")), Image = Util.Nz(Util.Str(info, "movie_image")),
-                        Duration = Util.Nz(Util.Str(info, "duration")),
                         DurationSecs = Int(Util.Str(info, "duration_secs")) is > 0 and var d ? d : null,
                     };
                 }).Where(e => e.Id.Length > 0).OrderBy(e => e.EpisodeNum).ToList();
-                seasons.Add(new SeriesSeason
-                {
-                    SeasonNumber = n, Episodes = list,
-                    Name = names.TryGetValue(n, out var nm) && !string.IsNullOrEmpty(nm) ? nm! : $"Season {n}",
-                });
+                seasons.Add(new SeriesSeason { SeasonNumber = n, Episodes = list });
             }
         return (s, seasons.OrderBy(x => x.SeasonNumber).ToList());
     }
 
     // Playback URLs: /live|movie|series/{user}/{pass}/{id}.{ext}; the download form adds download=1.
 
-    static string Path(XtreamCreds c, string kind, string id, string ext) =>
+    static string PlaybackUrl(XtreamCreds c, string kind, string id, string ext) =>
         $"{c.Host}/{kind}/{Uri.EscapeDataString(c.User)}/{Uri.EscapeDataString(c.Pass)}/{id}.{ext}";
 
-    public static string StreamUrl(XtreamCreds c, Channel ch) => Path(c, "live", ch.Id, "ts");
+    public static string StreamUrl(XtreamCreds c, Channel ch) => PlaybackUrl(c, "live", ch.Id, "ts");
 
     /// <summary>(play URL, container extension, download URL) of a film.</summary>
     public static (string, string, string) MovieUrl(XtreamCreds c, Movie m)
     {
         var ext = Util.Nz(m.ContainerExtension) ?? "mp4";
-        var url = Path(c, "movie", m.Id, ext);
+        var url = PlaybackUrl(c, "movie", m.Id, ext);
         return (Util.Nz(m.DirectSource) ?? url, ext, url + "?download=1");
     }
 
@@ -211,7 +199,7 @@ public static class Xtream
     public static (string, string, string) EpisodeUrl(XtreamCreds c, Episode e)
     {
         var ext = Util.Nz(e.ContainerExtension) ?? "mp4";
-        var url = Path(c, "series", e.Id, ext);
+        var url = PlaybackUrl(c, "series", e.Id, ext);
         return (Util.Nz(e.DirectSource) ?? url, ext, url + "?download=1");
     }
 

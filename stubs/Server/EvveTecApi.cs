@@ -262,12 +262,12 @@ public static class EvveTecApi
 
         // Home lists from the provider's catalogue: best rated first, newest added as featured.
         static double Rate(string s) => double.TryParse(s, System.Globalization.CultureInfo.InvariantCulture, out var d) ? d : 0;
-        static int? Year(string s) => int.TryParse(s, out var y) ? y : null;
+        static int? Year(string s) => int.TryParse(s.Length > 4 ? s[..4] : s, out var y) ? y : null; // "2021" or "2021-03-14"
         app.MapGet("/api/home-curation", () => Results.Json(new
         {
             topMovies = cat.Movies.OrderByDescending(m => Rate(m.Rating)).Take(5).Select(m => new { title = m.Name, year = Year(m.Year), kind = "movie" }),
-            topSeries = cat.Series.OrderByDescending(s => Rate(s.Rating)).Take(5).Select(s => new { title = s.Name, year = Year(s.Year), kind = "tv" }),
-            featured = cat.Movies.Select(m => (m.Added, m.Name, m.Year, Kind: "movie")).Concat(cat.Series.Select(s => (s.Added, s.Name, s.Year, Kind: "tv")))
+            topSeries = cat.Series.OrderByDescending(s => Rate(s.Rating)).Take(5).Select(s => new { title = s.Name, year = Year(s.Released), kind = "tv" }),
+            featured = cat.Movies.Select(m => (m.Added, m.Name, m.Year, Kind: "movie")).Concat(cat.Series.Select(s => (s.Added, s.Name, Year: s.Released, Kind: "tv")))
                 .OrderByDescending(x => x.Added).Take(4).Select(x => new { title = x.Name, year = Year(x.Year), kind = x.Kind }),
         }));
 
@@ -292,11 +292,10 @@ public static class EvveTecApi
         var installer = $"EvveTec-{u.Latest}-setup.exe";
         var bytes = new byte[u.Size];
         Provider.Fill(bytes, BitConverter.ToUInt64(SHA256.HashData(Encoding.UTF8.GetBytes(installer))), 0);
-        var sha = Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant();
         app.MapGet("/api/app-update", (HttpRequest r, string? platform, string? version) =>
             platform != "windows" ? Err(404, "unknown_platform", "No builds for that platform.") : Results.Json(new
             {
-                latest = u.Latest, minimum = u.Minimum, url = $"{r.Scheme}://{r.Host}/downloads/{installer}", notes = u.Notes, sha256 = sha,
+                latest = u.Latest, url = $"{r.Scheme}://{r.Host}/downloads/{installer}", notes = u.Notes,
                 required = Version.TryParse(version, out var v) && Version.TryParse(u.Minimum, out var min) && v < min,
             }));
         app.MapGet("/downloads/{file}", (string file) =>

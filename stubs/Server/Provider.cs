@@ -1,8 +1,7 @@
 // Stand-in for the user's IPTV provider (an Xtream Codes server): player_api.php with the actions the app sends
 // (lists with paging and search, info, short EPG, search servers, playback versions, skip markers, warm-up),
-// xmltv.php, get.php (M3U) and the live/movie/series stream and downloadinfo URLs. Everything is computed from
+// get.php (M3U) and the live/movie/series stream and downloadinfo URLs. Everything is computed from
 // catalogue.json; nothing is stored.
-using System.Security;
 using System.Security.Cryptography;
 using System.Text;
 
@@ -10,13 +9,16 @@ namespace EvveTec.Stubs;
 
 public sealed record Cat(string Id, string Name);
 public sealed record Channel(string Id, string Name, string Category, string Epg, long Added, int Size, string Server, string[] Programmes);
+public sealed record Markers(int[] Intro, int[] Outro);
+public sealed record AudioVersion(string Language, string Label);
 public sealed record Movie(string Id, string Name, string Category, string Rating, string Age, long Added, string Ext, int Size,
-    string Server, string Year, string Genre, string Director, string Cast, string Plot, int Duration, int Tmdb);
+    string Server, string Year, string Genre, string Director, string Cast, string Plot, int Duration,
+    Markers? Markers = null, AudioVersion[]? Versions = null);
 public sealed record Episode(string Id, string Title, int Duration, int Size);
 public sealed record Season(int Number, Episode[] Episodes);
 public sealed record Show(string Id, string Name, string Ext, string Category, string Rating, string Age, long Added, string Server,
-    string Year, string Genre, string Director, string Cast, string Plot, Season[] Seasons);
-public sealed record ProviderSettings(string Username, string Password, int ExpiresInDays, int MaxConnections, string Timezone);
+    string Released, string Genre, string Director, string Cast, string Plot, Season[] Seasons);
+public sealed record ProviderSettings(string Username, string Password, int ExpiresInDays, int MaxConnections);
 public sealed record SeedAccount(string Email, string Password, string? Totp);
 public sealed record UpdateInfo(string Latest, string Minimum, string Notes, int Size);
 public sealed record Notice(string Id, string Title, string[] Points, string Footer);
@@ -32,8 +34,6 @@ public static class Provider
     static string? Q(HttpRequest r, string k) => r.Query.TryGetValue(k, out var v) && v.ToString().Length > 0 ? v.ToString() : null;
     static object Num(string id) => int.TryParse(id, out var n) ? n : id; // Xtream sends numeric ids as numbers
     static string Base(HttpRequest r) => $"{r.Scheme}://{r.Host}";
-    static string Hms(int s) => TimeSpan.FromSeconds(s).ToString(@"hh\:mm\:ss");
-    static string Utc(long unix, string fmt) => DateTimeOffset.FromUnixTimeSeconds(unix).UtcDateTime.ToString(fmt);
     static string B64(string s) => Convert.ToBase64String(Encoding.UTF8.GetBytes(s));
 
     public static void Map(WebApplication app, Catalogue cat)
@@ -48,21 +48,21 @@ public static class Provider
 
         Dictionary<string, object?> LiveItem(Channel c) => new()
         {
-            ["num"] = Array.IndexOf(cat.Channels, c) + 1, ["name"] = c.Name, ["stream_type"] = "live", ["stream_id"] = Num(c.Id),
+            ["name"] = c.Name, ["stream_type"] = "live", ["stream_id"] = Num(c.Id),
             ["stream_icon"] = "", ["epg_channel_id"] = c.Epg, ["added"] = c.Added.ToString(), ["category_id"] = c.Category,
-            ["custom_sid"] = "", ["tv_archive"] = 0, ["direct_source"] = "",
+            ["direct_source"] = "",
         };
         Dictionary<string, object?> MovieItem(Movie m) => new()
         {
-            ["num"] = Array.IndexOf(cat.Movies, m) + 1, ["name"] = m.Name, ["stream_type"] = "movie", ["stream_id"] = Num(m.Id),
+            ["name"] = m.Name, ["stream_type"] = "movie", ["stream_id"] = Num(m.Id),
             ["stream_icon"] = "", ["rating"] = m.Rating, ["age"] = m.Age, ["added"] = m.Added.ToString(), ["category_id"] = m.Category,
-            ["container_extension"] = m.Ext, ["custom_sid"] = "", ["direct_source"] = "",
+            ["container_extension"] = m.Ext, ["direct_source"] = "",
         };
         Dictionary<string, object?> SeriesItem(Show s) => new()
         {
-            ["num"] = Array.IndexOf(cat.Series, s) + 1, ["name"] = s.Name, ["series_id"] = Num(s.Id), ["cover"] = "", ["plot"] = s.Plot,
-            ["cast"] = s.Cast, ["director"] = s.Director, ["genre"] = s.Genre, ["releaseDate"] = s.Year, ["last_modified"] = s.Added.ToString(),
-            ["rating"] = s.Rating, ["age"] = s.Age, ["category_id"] = s.Category, ["backdrop_path"] = Array.Empty<string>(), ["youtube_trailer"] = "",
+            ["name"] = s.Name, ["series_id"] = Num(s.Id), ["cover"] = "", ["plot"] = s.Plot,
+            ["cast"] = s.Cast, ["director"] = s.Director, ["genre"] = s.Genre, ["releaseDate"] = s.Released, ["last_modified"] = s.Added.ToString(),
+            ["rating"] = s.Rating, ["age"] = s.Age, ["category_id"] = s.Category,
         };
 
         // category_id, search (case-insensitive substring) and page (1-based) + limit, paging only when both are given.
@@ -86,13 +86,11 @@ public static class Provider
         long NowSlot() => DateTimeOffset.UtcNow.ToUnixTimeSeconds() / Slot;
 
         string MovieUrl(HttpRequest r, Movie m) => $"{Base(r)}/movie/{p.Username}/{p.Password}/{m.Id}.{m.Ext}";
-        string EpisodeUrl(HttpRequest r, Show s, Episode e) => $"{Base(r)}/series/{p.Username}/{p.Password}/{e.Id}.{s.Ext}";
 
         app.MapGet("/player_api.php", (HttpRequest r) =>
         {
             var action = Q(r, "action");
             if (!Auth(r)) return action == null ? Results.Json(new { user_info = new { auth = 0 } }) : Results.StatusCode(401);
-            var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
             switch (action)
             {
                 case null:
@@ -101,14 +99,8 @@ public static class Provider
                         user_info = new
                         {
                             username = p.Username, password = p.Password, message = "", auth = 1, status = "Active",
-                            exp_date = exp.ToString(), is_trial = "0", active_cons = "0", created_at = created.ToString(),
+                            exp_date = exp.ToString(), is_trial = "0", created_at = created.ToString(),
                             max_connections = p.MaxConnections.ToString(), max_cons = p.MaxConnections.ToString(),
-                            allowed_output_formats = new[] { "m3u8", "ts" },
-                        },
-                        server_info = new
-                        {
-                            url = r.Host.Host, port = (r.Host.Port ?? 80).ToString(), https_port = "", server_protocol = r.Scheme,
-                            rtmp_port = "", timezone = p.Timezone, timestamp_now = now, time_now = Utc(now, "yyyy-MM-dd HH:mm:ss"),
                         },
                     });
                 case "get_live_categories": return Cats(cat.LiveCategories);
@@ -126,30 +118,23 @@ public static class Provider
                         info = new
                         {
                             name = m.Name, plot = m.Plot, description = m.Plot, cast = m.Cast, actors = m.Cast, director = m.Director,
-                            genre = m.Genre, releasedate = m.Year, rating = m.Rating, age = m.Age, duration = Hms(m.Duration),
-                            duration_secs = m.Duration, backdrop_path = Array.Empty<string>(), movie_image = "", cover_big = "",
-                            youtube_trailer = "", tmdb_id = m.Tmdb > 0 ? m.Tmdb.ToString() : "",
+                            genre = m.Genre, releasedate = m.Year, rating = m.Rating, duration_secs = m.Duration,
                         },
-                        movie_data = new
-                        {
-                            stream_id = Num(m.Id), name = m.Name, added = m.Added.ToString(), category_id = m.Category,
-                            container_extension = m.Ext, custom_sid = "", direct_source = "",
-                        },
+                        movie_data = new { stream_id = Num(m.Id), name = m.Name, added = m.Added.ToString(), container_extension = m.Ext, direct_source = "" },
                     });
                 }
                 case "get_series_info":
                 {
                     var s = cat.Series.FirstOrDefault(x => x.Id == Q(r, "series_id"));
-                    if (s == null) return Results.Json(new { seasons = Array.Empty<object>(), info = Array.Empty<object>(), episodes = Array.Empty<object>() });
+                    if (s == null) return Results.Json(new { info = Array.Empty<object>(), episodes = Array.Empty<object>() });
                     return Results.Json(new
                     {
                         info = SeriesItem(s),
-                        seasons = s.Seasons.Select(se => new { season_number = se.Number, name = $"Season {se.Number}", episode_count = se.Episodes.Length, cover = "" }),
                         episodes = s.Seasons.ToDictionary(se => se.Number.ToString(), se => se.Episodes.Select((e, i) => new
                         {
                             id = e.Id, episode_num = i + 1, title = e.Title, container_extension = s.Ext, season = se.Number,
-                            added = s.Added.ToString(), custom_sid = "", direct_source = "",
-                            info = new { plot = $"{s.Name}, season {se.Number}, episode {i + 1}: {e.Title}.", duration_secs = e.Duration, duration = Hms(e.Duration), movie_image = "" },
+                            added = s.Added.ToString(), direct_source = "",
+                            info = new { plot = $"{s.Name}, season {se.Number}, episode {i + 1}: {e.Title}.", duration_secs = e.Duration, movie_image = "" },
                         })),
                     });
                 }
@@ -162,9 +147,7 @@ public static class Provider
                     {
                         epg_listings = Schedule(c, NowSlot(), limit).Select(e => new
                         {
-                            id = $"{c.Id}-{e.Start}", epg_id = c.Epg, channel_id = c.Epg, lang = "en",
-                            title = B64(e.Title), description = B64(e.Desc),
-                            start = Utc(e.Start, "yyyy-MM-dd HH:mm:ss"), end = Utc(e.Start + Slot, "yyyy-MM-dd HH:mm:ss"),
+                            id = $"{c.Id}-{e.Start}", channel_id = c.Epg, title = B64(e.Title), description = B64(e.Desc),
                             start_timestamp = e.Start.ToString(), stop_timestamp = (e.Start + Slot).ToString(),
                         }),
                     });
@@ -193,42 +176,22 @@ public static class Provider
                     if (secs == null) return Results.Json(new { ok = false, error = "Unknown stream." }, statusCode: 404);
                     return Results.Json(new { ok = true, duration_secs = secs });
                 }
+                // Audio versions and skip markers: a film's own, as catalogue.json gives them.
                 case "get_playback_versions":
                 {
-                    var id = Q(r, "id") ?? "";
-                    string? url = Q(r, "type") == "episode"
-                        ? episodes.TryGetValue(id, out var e) ? EpisodeUrl(r, e.Show, e.Ep) : null
-                        : cat.Movies.FirstOrDefault(m => m.Id == id) is { } m ? MovieUrl(r, m) : null;
-                    if (url == null) return Results.Json(new { error = "Unknown title." }, statusCode: 404);
-                    var langs = id.StartsWith("anime-") ? new[] { ("ja", "Japanese (original)"), ("en", "English (dub)") } : [];
-                    return Results.Json(new { versions = langs.Select(x => new { id = x.Item1, label = x.Item2, language = x.Item1, url = $"{url}?lang={x.Item1}" }) });
+                    var m = cat.Movies.FirstOrDefault(x => Q(r, "type") == "movie" && x.Id == Q(r, "id"));
+                    if (m == null) return Results.Json(new { error = "Unknown title." }, statusCode: 404);
+                    return Results.Json(new { versions = (m.Versions ?? []).Select(v => new { id = v.Language, label = v.Label, language = v.Language, url = $"{MovieUrl(r, m)}?lang={v.Language}" }) });
                 }
                 case "get_skip_markers":
                 {
-                    var id = Q(r, "id") ?? "";
-                    if (Q(r, "type") != "episode" || !episodes.TryGetValue(id, out var e)) return Results.Json(new { });
-                    var len = int.TryParse(Q(r, "length"), out var n) && n > 0 ? n : e.Ep.Duration;
-                    if (len < 300) return Results.Json(new { });
-                    return Results.Json(new { intro = new[] { 30, 110 }, outro = new[] { len - 90, len } });
+                    var k = cat.Movies.FirstOrDefault(x => Q(r, "type") == "movie" && x.Id == Q(r, "id"))?.Markers;
+                    return k == null ? Results.Json(new { }) : Results.Json(new { intro = k.Intro, outro = k.Outro });
                 }
                 default: return Results.Json(new { error = $"Unknown action {action}." }, statusCode: 400);
             }
         });
         static IResult Cats(Cat[] cats) => Results.Json(cats.Select(c => new { category_id = c.Id, category_name = c.Name, parent_id = 0 }));
-
-        app.MapGet("/xmltv.php", (HttpRequest r) =>
-        {
-            if (!Auth(r)) return Results.StatusCode(401);
-            var x = new StringBuilder("<?xml version=\"1.0\" encoding=\"UTF-8\"?>\n<tv generator-info-name=\"stand-in\">\n");
-            var listed = cat.Channels.Where(c => c.Epg.Length > 0).ToList();
-            foreach (var c in listed)
-                x.Append($"  <channel id=\"{SecurityElement.Escape(c.Epg)}\"><display-name>{SecurityElement.Escape(c.Name)}</display-name></channel>\n");
-            foreach (var c in listed)
-                foreach (var e in Schedule(c, NowSlot() - 2, 12))
-                    x.Append($"  <programme start=\"{Utc(e.Start, "yyyyMMddHHmmss")} +0000\" stop=\"{Utc(e.Start + Slot, "yyyyMMddHHmmss")} +0000\" channel=\"{SecurityElement.Escape(c.Epg)}\">" +
-                             $"<title lang=\"en\">{SecurityElement.Escape(e.Title)}</title><desc lang=\"en\">{SecurityElement.Escape(e.Desc)}</desc></programme>\n");
-            return Results.Text(x.Append("</tv>\n").ToString(), "application/xml; charset=utf-8");
-        });
 
         app.MapGet("/get.php", (HttpRequest r) =>
         {
@@ -254,7 +217,7 @@ public static class Provider
             return size * pct / 100;
         }
 
-        app.MapMethods("/{kind:regex(^(live|movie|series)$)}/{user}/{pass}/{file}", ["GET", "HEAD"],
+        app.MapGet("/{kind:regex(^(live|movie|series)$)}/{user}/{pass}/{file}",
             async (HttpContext ctx, string kind, string user, string pass, string file) =>
             {
                 var r = ctx.Request; var res = ctx.Response;
@@ -274,7 +237,6 @@ public static class Provider
                 res.Headers.AcceptRanges = "bytes";
                 res.ContentType = ext switch { "ts" => "video/mp2t", "mkv" => "video/x-matroska", _ => "video/mp4" };
                 res.ContentLength = to - from + 1;
-                if (HttpMethods.IsHead(r.Method)) return;
                 var limitKBps = int.TryParse(Q(r, "limit"), out var l) && l > 0 ? l : 0;
                 var chunk = limitKBps > 0 ? Math.Max(1, limitKBps * 1024 / 10) : 64 * 1024;
                 var seed = BitConverter.ToUInt64(SHA256.HashData(Encoding.UTF8.GetBytes($"{kind}/{id}")));

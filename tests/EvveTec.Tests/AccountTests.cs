@@ -139,9 +139,6 @@ public class AccountTests(StandIns s)
         var u = await Updater.Check();
         Assert.True(Version.Parse(u!.Latest) > Updater.Current);
         Assert.StartsWith(s.Url, u.Url);
-        var bad = new UpdateInfo { Latest = u.Latest, Url = u.Url, Sha256 = new string('0', 64) };
-        var ex = await Assert.ThrowsAsync<Exception>(() => Updater.DownloadAndInstall(bad, null, default));
-        Assert.Contains("didn't match", ex.Message);
         var notice = await LegalNotice.Fetch();
         Assert.Equal(LegalNotice.CurrentId, notice!.Id);
         Assert.NotEmpty(notice.Points);

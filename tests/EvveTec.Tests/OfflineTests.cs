@@ -63,7 +63,7 @@ public class OfflineTests
     }
 
     [Fact]
-    public void AgePolicyFollowsLimitKidsProfileAndUnratedBlock()
+    public void AgePolicyFollowsTheLimitAndTheUnratedBlock()
     {
         AppState.UpdateSettings(s => { s.MaxAgeRating = "PG-13"; s.BlockUnratedTitles = false; });
         Assert.True(AgePolicy.Blocked("R"));

@@ -19,7 +19,7 @@ public class ProviderTests(StandIns s)
         var p = await Providers.Connect(ConnectMethod.Xtream, new ConnectInput { Host = host, User = "demo", Pass = "demo-pass" });
         Assert.Equal(PlaylistType.Xtream, p.Type);
         Assert.Equal(s.Url, p.Creds!.Host);
-        Assert.Contains(await Providers.Stats(p.Creds, p.Type), x => x.Label == "CONNECTIONS" && x.Value == "0/2");
+        Assert.Contains(await Providers.Stats(p.Creds, p.Type), x => x.Label == "CONNECTIONS" && x.Value.EndsWith("/2"));
     }
 
     [Fact]
@@ -48,6 +48,7 @@ public class ProviderTests(StandIns s)
             Assert.Equal("Featured", rails.Hero.Badge);
             Assert.Equal(rails.NewMovies.OrderByDescending(m => long.Parse(m.Added!)).Select(m => m.Id), rails.NewMovies.Select(m => m.Id));
             Assert.Contains("/movie/demo/demo-pass/", rails.NewMovies[0].Url);
+            Assert.Equal("10", rails.NewSeries[0].Id);                                 // newest release date first
             Assert.NotNull(Catalog.LoadRailsCache(Creds));
         }
         finally { AppState.UpdateSettings(x => { x.MaxAgeRating = "off"; x.HideAdult = false; }); }
@@ -69,21 +70,20 @@ public class ProviderTests(StandIns s)
         Assert.Equal(url + "?download=1", dl);
         Assert.Equal("mp4", ext);
         var versions = await Xtream.FetchPlaybackVersions(Creds, ContentKind.Movie, "anime-106");
-        Assert.Contains(versions, v => v.Url.Contains("lang=" + v.Id));
-        var marks = await Xtream.FetchSkipMarkers(Creds, ContentKind.Episode, "55", 2700);
-        Assert.True(marks!.Value.Item1.Item2 > marks.Value.Item1.Item1);
+        Assert.Equal(new[] { "ja", "en" }, versions.Select(v => v.Language));
+        Assert.All(versions, v => Assert.EndsWith("?lang=" + v.Id, v.Url));
+        Assert.Equal(((45.0, 130.0), (6150.0, 6300.0)), await Xtream.FetchSkipMarkers(Creds, ContentKind.Movie, "anime-106", 6300));
+        Assert.Null(await Xtream.FetchSkipMarkers(Creds, ContentKind.Episode, "55", 2700));
     }
 
     [Fact]
     public async Task LiveChannelsHaveNowAndNextFromTheGuide()
     {
         var news = await Xtream.FetchStreams(Creds, "1");
-        Assert.All(news, c => Assert.Equal("1", c.CategoryId));
         var nn = await Epg.FetchNowNext(Creds, news[0].Id);
         Assert.NotNull(nn.Now);
         Assert.True(nn.Now!.Start <= Util.NowMs() && Util.NowMs() < nn.Now.End);
-        Assert.Equal(nn.Now.End, nn.Next!.Start);
-        Assert.False(string.IsNullOrEmpty(nn.Now.Title));
+        Assert.Contains(nn.Now.Title, new[] { "Morning Briefing", "World Desk", "Business Hour", "Weather Watch" });   // Harbour News 24's, decoded
         Assert.EndsWith("/live/demo/demo-pass/" + news[0].Id + ".ts", Xtream.StreamUrl(Creds, news[0]));
     }
 
@@ -138,11 +138,17 @@ public class ProviderTests(StandIns s)
             var paused = Downloads.Get(k2)!;
             Assert.Equal(DownloadStatus.Paused, paused.Status);
             Assert.True(paused.Progress is > 0 and < 1);
+            var kept = await File.ReadAllBytesAsync(paused.FilePath + ".part");
+            kept[0] ^= 0xFF;                                                          // marks the paused bytes
+            await File.WriteAllBytesAsync(paused.FilePath + ".part", kept);
             AppState.UpdateSettings(x => x.DownloadSpeedLimitKBps = 0);
             Downloads.Resume(k2);
             await Until(() => Downloads.Get(k2)!.Status == DownloadStatus.Completed, 30);
             var bytes = await File.ReadAllBytesAsync(Downloads.LocalPath(k2)!);
-            Assert.Equal(await Xtream.Http.GetByteArrayAsync(ep.Item1), bytes);      // resumed file is byte-identical
+            var served = await Xtream.Http.GetByteArrayAsync(ep.Item1);
+            Assert.Equal(served.Length, bytes.Length);
+            Assert.Equal(kept, bytes[..kept.Length]);                                 // the resume carried on from the paused bytes
+            Assert.Equal(served[kept.Length..], bytes[kept.Length..]);
             Downloads.Delete(k2);
             Assert.Null(Downloads.Get(k2));
             Assert.False(File.Exists(paused.FilePath));

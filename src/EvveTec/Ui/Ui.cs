@@ -130,17 +130,16 @@ public static class Ui
         Action? onTap = null, Action? onPress = null, bool active = false, bool primary = false, bool small = false)
     {
         var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 9, HorizontalAlignment = HorizontalAlignment.Center };
-        string fg = primary ? Theme.P.AccentText : active ? Theme.P.Accent : Theme.P.TextPrimary;
-        if (icon != null) row.Children.Add(Icon(icon, small ? 12 : 14, fg, filledIcon || active));
-        if (!string.IsNullOrEmpty(label)) row.Children.Add(Text(label, small ? 11 : 13, "extra", fg, 0.04));
+        string fg = active ? Theme.P.Accent : Theme.P.TextPrimary;
+        if (icon != null) row.Children.Add(Icon(icon, 14, fg, filledIcon || active));
+        if (!string.IsNullOrEmpty(label)) row.Children.Add(Text(label, 13, "extra", fg, 0.04));
         var b = new Tap(row)
         {
-            BorderBrush = Theme.Brush(primary || active ? Theme.P.Accent : Theme.P.BorderStrong),
+            BorderBrush = Theme.Brush(active ? Theme.P.Accent : Theme.P.BorderStrong),
             BorderThickness = new Thickness(1),
             CornerRadius = new CornerRadius(999),
-            Padding = small ? new Thickness(16, 9, 16, 9) : new Thickness(22, 14, 22, 14)
+            Padding = new Thickness(22, 14, 22, 14)
         };
-        if (primary) b.Background = Theme.Brush(Theme.P.Accent);
         b.Named(string.IsNullOrEmpty(label) ? (icon ?? "button") : label);
         onClick ??= onTap ?? onPress;
         if (onClick != null) b.Click += onClick;
