@@ -114,13 +114,14 @@ public static class Sync
     /// </summary>
     private static DateTime lastPull = DateTime.MinValue;
     private static int pulling;
+    private static bool pullAgain;
 
     public static async Task Pull(bool force = false)
     {
         var rid = ActiveRemoteId;
         if (rid == null) return;
         if (!force && DateTime.UtcNow - lastPull < TimeSpan.FromMinutes(10)) return;
-        if (Interlocked.Exchange(ref pulling, 1) == 1) return;
+        if (Interlocked.Exchange(ref pulling, 1) == 1) { if (force) pullAgain = true; return; }
         try
         {
             lastPull = DateTime.UtcNow;
@@ -179,7 +180,7 @@ public static class Sync
             }
         }
         catch (Exception ex) { Store.Log("sync pull failed: " + ex.Message); }
-        finally { Interlocked.Exchange(ref pulling, 0); }
+        finally { Interlocked.Exchange(ref pulling, 0); if (pullAgain) { pullAgain = false; _ = Pull(force: true); } }
     }
 
     /// <summary>Mirror one favorite toggle to the active profile.</summary>

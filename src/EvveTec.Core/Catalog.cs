@@ -87,7 +87,7 @@ public static class Catalog {
         return DateTime.TryParse(s.Replace(' ', 'T'),
                 System.Globalization.CultureInfo.InvariantCulture,
                 System.Globalization.DateTimeStyles.AssumeUniversal, out DateTime d)
-            ? new DateTimeOffset(d).ToUnixTimeMilliseconds() : 0;
+            ? new DateTimeOffset(d).ToUnixTimeSeconds() : 0;
     }
 
     /// <summary>Supporting line under a poster tile: the provider rating,

@@ -84,9 +84,10 @@ public static class Downloads {
     /// <summary>Adds a download and runs it; the task ends when it finishes, pauses or fails.</summary>
     public static Task Start(DownloadEntry e) {
         if (e.Key.Length == 0) e.Key = KeyFor(e.Kind, e.Id);
-        var safe = string.Concat(e.Name.Select(ch => Path.GetInvalidFileNameChars().Contains(ch) || ch == '/' || ch == '\\' ? '_' : ch)).Trim();
-        var ext = Util.Nz(e.ContainerExtension) ?? Xtream.UrlContainerExtension(e.Url) ?? "mp4";
-        e.FilePath = Path.Combine(DownloadsFolder, $"{(safe.Length > 0 ? safe : e.Id)} [{e.Id}].{ext}");
+        string Safe(string s) => string.Concat(s.Select(ch => Path.GetInvalidFileNameChars().Contains(ch) || ch == '/' || ch == '\\' ? '_' : ch)).Trim();
+        var safe = Safe(e.Name);
+        var ext = Safe(Util.Nz(e.ContainerExtension) ?? Xtream.UrlContainerExtension(e.Url) ?? "mp4");
+        e.FilePath = Path.Combine(DownloadsFolder, $"{(safe.Length > 0 ? safe : Safe(e.Id))} [{Safe(e.Id)}].{ext}");
         e.Status = DownloadStatus.Downloading;
         e.CreatedAt = e.UpdatedAt = Util.NowMs();
         lock (Gate) {

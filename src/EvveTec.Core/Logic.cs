@@ -18,7 +18,7 @@ namespace EvveTec.Core {
     /// through here.</summary>
     public static string Redact(string line)
     {
-      var r = Regex.Replace(line, @"(/(?:live|movie|series)/)[^/\s]+/[^/\s]+(/)", "$1***/***$2", RegexOptions.IgnoreCase);
+      var r = Regex.Replace(line, @"(://[^/\s]+/)[^\s]+", "$1***", RegexOptions.IgnoreCase);
       r = Regex.Replace(r, @"(username=|password=|user=|pass=)[^&\s""]+", "$1***", RegexOptions.IgnoreCase);
       return r.Length > 200 ? r[..200] : r;
     }

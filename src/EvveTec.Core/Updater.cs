@@ -25,15 +25,18 @@ public static class Updater
         catch (Exception e) { Store.Log("update check failed: " + e.Message); return null; }
     }
 
-    /// <summary>Only a Windows installer (.exe / .msi) can be run from the app; anything else opens in the browser.</summary>
+    /// <summary>Only a Windows installer (.exe / .msi) served by the EvveTec server itself can be run from the app;
+    /// anything else opens in the browser.</summary>
     public static bool CanInstallInApp(UpdateInfo u) =>
-        OperatingSystem.IsWindows() && Uri.TryCreate(u.Url, UriKind.Absolute, out var uri)
+        OperatingSystem.IsWindows() && u.Url.StartsWith(BaseUrl() + "/", StringComparison.OrdinalIgnoreCase)
+        && Uri.TryCreate(u.Url, UriKind.Absolute, out var uri)
         && (uri.AbsolutePath.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) || uri.AbsolutePath.EndsWith(".msi", StringComparison.OrdinalIgnoreCase));
 
     /// <summary>Downloads the installer into %TEMP%\EvveTec-update with progress (0..1), then starts it
     /// and closes the app so it can replace the files.</summary>
     public static async Task DownloadAndInstall(UpdateInfo u, IProgress<double>? progress, CancellationToken ct)
     {
+        if (!CanInstallInApp(u)) throw new Exception("This update can't be installed from the app.");
         var dir = Path.Combine(Path.GetTempPath(), "EvveTec-update");
         Directory.CreateDirectory(dir);
         var file = Path.Combine(dir, Path.GetFileName(new Uri(u.Url).AbsolutePath));

@@ -43,7 +43,7 @@ public static class Xtream
         using var res = await Http.GetAsync(url, cts.Token);
         if (!res.IsSuccessStatusCode) throw new Exception($"HTTP {(int)res.StatusCode}");
         var text = await res.Content.ReadAsStringAsync(cts.Token);
-        try { return JsonDocument.Parse(text).RootElement.Clone(); }
+        try { using var doc = JsonDocument.Parse(text); return doc.RootElement.Clone(); }
         catch (JsonException) { throw new Exception("Your provider sent a reply that isn't valid JSON."); }
     }
 

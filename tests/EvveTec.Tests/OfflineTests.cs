@@ -82,17 +82,17 @@ public class OfflineTests
         Assert.Equal(("Beaver", 2024), TitleMatch.CleanCatalogTitle("FR| Beaver (La Castrice) [EN] (2024)"));
         Assert.Equal("stranger things", TitleMatch.CatalogKey("EN - Stranger Things S4"));
         var idx = TitleMatch.BuildIndex(new[] { "EN - Dune (1984)", "Dune (2021)", "Other" }, s => s);
-        var hit = TitleMatch.MatchTrending(new[] { new TrendingTitle("Dune", 2021, 1), new TrendingTitle("Dune", null, 1), new TrendingTitle("Dune", null, 1) }, idx, s => TitleMatch.CatalogYear(s));
+        var hit = TitleMatch.MatchTrending(new[] { new TrendingTitle("Dune", 2021, 1), new TrendingTitle(null, null, 1), new TrendingTitle("Dune", null, 1), new TrendingTitle("Dune", null, 1) }, idx, s => TitleMatch.CatalogYear(s));
         Assert.Equal(new[] { "Dune (2021)", "EN - Dune (1984)" }, hit);   // year-exact first, each entry claimed once
     }
 
     [Fact]
     public void RedactionHidesCredentialsBeforeALogLeaves()
     {
-        var r = Support.Redact("GET http://h:80/movie/alice/s3cret/12.mp4 and player_api.php?username=alice&password=s3cret");
+        var r = Support.Redact("GET http://h:80/movie/alice/s3cret/12.mp4 and http://h:80/alice/s3cret/7.ts and player_api.php?username=alice&password=s3cret");
         Assert.DoesNotContain("alice", r);
         Assert.DoesNotContain("s3cret", r);
-        Assert.Contains("/movie/***/***/12.mp4", r);
+        Assert.Contains("GET http://h:80/*** and http://h:80/*** and", r);   // only the host survives
         Assert.Equal(200, Support.Redact(new string('x', 500)).Length);
     }
 
@@ -128,5 +128,8 @@ public class OfflineTests
         Assert.Equal(("de", "ja", "", "fr"), (Languages.Norm("ger"), Languages.Norm("jpn_0"), Languages.Norm("xx"), Languages.FromLabel("Track 2 - French")));
         Languages.Remember("episode:1", "series:9", audio: "ja");
         Assert.Equal("ja", Languages.Get("series:9")!.Audio);
+        for (var i = 0; i < 402; i++) Languages.Remember("movie:" + i, "");
+        Languages.Remember("movie:new", "", sub: "fr");
+        Assert.Equal("fr", Languages.Get("movie:new")?.Sub);                      // trimming drops the oldest, not the newest
     }
 }

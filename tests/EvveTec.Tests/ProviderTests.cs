@@ -45,6 +45,7 @@ public class ProviderTests(StandIns s)
             Assert.NotEmpty(all);
             Assert.DoesNotContain(all, m => m.Id is "100" or "103");                 // R-rated are over the limit
             Assert.DoesNotContain(rails.NewChannels, c => c.Name.Contains("XXX"));
+            Assert.True(Adult.IsAdultName("Late Night 18+") && Adult.IsAdultName("Кино для взрослых"));
             Assert.Equal("Featured", rails.Hero.Badge);
             Assert.Equal(rails.NewMovies.OrderByDescending(m => long.Parse(m.Added!)).Select(m => m.Id), rails.NewMovies.Select(m => m.Id));
             Assert.Contains("/movie/demo/demo-pass/", rails.NewMovies[0].Url);
@@ -125,6 +126,10 @@ public class ProviderTests(StandIns s)
         Assert.Equal(DownloadStatus.Completed, done.Status);
         Assert.Equal(new FileInfo(Downloads.LocalPath(key)!).Length, done.TotalBytes);
         Assert.True(Downloads.TotalStorageUsed() >= done.TotalBytes);
+        var dated = new DownloadEntry { Kind = DownloadKind.Movie, Id = "2024/102", Name = "The Paper Kite", Url = dl };
+        await Downloads.Start(dated);
+        Assert.Equal(Downloads.DownloadsFolder, Path.GetDirectoryName(dated.FilePath));   // an id with a slash stays in the folder
+        Downloads.Delete(dated.Key);
 
         AppState.UpdateSettings(x => x.DownloadSpeedLimitKBps = 256);                  // slow enough to pause midway
         try

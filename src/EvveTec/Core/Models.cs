@@ -36,7 +36,7 @@ public sealed class HomeRails
 public static class Adult
 {
     private static readonly Regex Re = new(
-        @"\b(adult|adultos|xxx|18\+|porn|porno|erotic|erótica|erotica|взросл|adulto|nackt|sex|hardcore|softcore|nude)\b",
+        @"\b(adult|adultos|xxx|18\+|porn|porno|erotic|erótica|erotica|взросл\w*|adulto|nackt|sex|hardcore|softcore|nude)(?!\w)",
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
     public static bool IsAdultName(string n) => !string.IsNullOrEmpty(n) && Re.IsMatch(n);
 

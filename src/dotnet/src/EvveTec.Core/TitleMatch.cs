@@ -85,7 +85,7 @@ public static class TitleMatch
         var matched = new List<T>();
         foreach (var t in trending)
         {
-            if (!index.TryGetValue(Normalize(t.Title!), out var entries)) continue;
+            if (t.Title is null || !index.TryGetValue(Normalize(t.Title), out var entries)) continue;
             var candidates = entries.Where(c => !used.Contains(c)).ToList();
             if (candidates.Count == 0) continue;
             var pick = t.Year is null ? null

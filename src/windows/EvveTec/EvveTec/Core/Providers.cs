@@ -128,9 +128,15 @@ public static class Providers
         {
             var url = (input.Url ?? "").Trim();
             Set(0, CheckState.Running);
-            try { await FetchM3UText(new Playlist { Type = PlaylistType.M3uUrl, Url = url }, 20000); }
+            string text;
+            try { text = await FetchM3UText(new Playlist { Type = PlaylistType.M3uUrl, Url = url }, 20000); }
             catch (Exception e) { Set(0, CheckState.Failed); throw new ConnectError(Describe(e)); }
             Set(0, CheckState.Done);
+            if (!text.Contains("#EXTM3U"))
+            {
+                Set(1, CheckState.Failed);
+                throw new ConnectError("That link didn't return an M3U playlist — it has to start with #EXTM3U.");
+            }
             Set(1, CheckState.Done);
             return AppState.AddPlaylist(new Playlist
             {

@@ -34,10 +34,12 @@ public static class Store
         try
         {
             var path = Path.Combine(Root, "player.log");
-            if (File.Exists(path) && new FileInfo(path).Length > 512 * 1024)
-                File.Delete(path);
             lock (Gate)
+            {
+                if (File.Exists(path) && new FileInfo(path).Length > 512 * 1024)
+                    File.Move(path, path + ".1", overwrite: true);
                 File.AppendAllText(path, $"{DateTime.Now:HH:mm:ss.fff} {line}\n");
+            }
         }
         catch { /* best effort */ }
     }

@@ -68,7 +68,7 @@ public static class Languages
             if (sub != null) p.Sub = sub;
         }
         if (prefs.Count > 400)
-            foreach (var k in prefs.Keys.Take(prefs.Count - 400).ToList()) prefs.Remove(k);
+            prefs = prefs.Skip(prefs.Count - 400).ToDictionary(kv => kv.Key, kv => kv.Value);
         Store.Save("track-prefs.json", prefs);
     }
 
