@@ -104,7 +104,7 @@ public sealed class LivePage : Grid
             RebuildCats(); if (sel != null) await SelectCat(sel.Id);
         }
         catch (Exception ex) { err = Providers.Describe(ex); }
-        finally { loadingCats = false; RebuildCats(); RenderMain(); }
+        finally { loadingCats = false; RebuildCats(); RebuildList(); RenderMain(); }
     }
 
     async Task SelectCat(string id)

@@ -516,6 +516,7 @@ public sealed partial class MainWindow : Window
         Root.Background = Theme.Brush(p.Bg);
         Root.RequestedTheme = AppState.Settings.Theme == "light" ? ElementTheme.Light : ElementTheme.Dark;
 
+        shell?.Children.Remove(pageHost);
         shell = new Grid();
         shell.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         shell.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });

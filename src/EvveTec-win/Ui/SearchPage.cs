@@ -105,6 +105,7 @@ public sealed class SearchPage : Grid
                 var list = await Xtream.FetchNovaServers(creds);
                 DispatcherQueue.TryEnqueue(() =>
                 {
+                    if (key != lastCredsKey) return;   // a newer provider's fetch owns the list
                     servers = list;
                     if (list?.Count == 1) serverId = list[0].Id;
                     BuildServers();
@@ -175,6 +176,8 @@ public sealed class SearchPage : Grid
         if (term.Length == 0 || creds == null || servers is { Count: > 1 } && serverId == null)
         {
             cells.Clear();
+            spinner.IsActive = false;
+            spinner.Visibility = Visibility.Collapsed;
             status.Text = creds == null ? "Connect an Xtream provider to search."
                 : servers is { Count: > 1 } && serverId == null ? "Select a server to search." : "";
             return;
@@ -266,8 +269,11 @@ public sealed class SearchPage : Grid
         }
         finally
         {
-            spinner.IsActive = false;
-            spinner.Visibility = Visibility.Collapsed;
+            if (!ct.IsCancellationRequested)   // a newer search still loading keeps the spinner
+            {
+                spinner.IsActive = false;
+                spinner.Visibility = Visibility.Collapsed;
+            }
         }
     }
 }

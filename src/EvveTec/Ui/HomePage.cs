@@ -31,7 +31,7 @@ public sealed class HomePage : Grid
 		var creds = AppState.Creds;
 		if (creds == null) { rails = null; Render(); return; }
 		int gen = ++generation;
-		if (!force && Catalog.LoadRailsCache(creds) is { } cached) { rails = cached; Render(); return; }
+		if (!force && Catalog.LoadRailsCache(creds) is { } cached) { rails = cached; loading = false; Render(); return; }
 		loading = true; error = null; Render();
 		try
 		{

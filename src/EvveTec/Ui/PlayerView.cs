@@ -647,14 +647,14 @@ public sealed partial class PlayerView : Grid
             if (audio.Count == 0 && subs.Count == 0) { return false; }
             if (wantAudio.Length > 0 && audio.Count > 1)
             {
-                var t = audio.FirstOrDefault(t => Languages.FromLabel(t.Name) == wantAudio);
-                vlc.SetAudioTrack(t.Id);
+                var i = audio.FindIndex(t => Languages.FromLabel(t.Name) == wantAudio);
+                if (i >= 0) vlc.SetAudioTrack(audio[i].Id);
             }
             if (wantSub == "off") { vlc.SetSpu(-1); }
             else if (wantSub.Length > 0)
             {
-                var t = subs.FirstOrDefault(t => Languages.FromLabel(t.Name) == wantSub);
-                vlc.SetSpu(t.Id);
+                var i = subs.FindIndex(t => Languages.FromLabel(t.Name) == wantSub);
+                if (i >= 0) vlc.SetSpu(subs[i].Id);
             }
             return true;
         }
@@ -1186,7 +1186,7 @@ public sealed partial class PlayerView : Grid
             var subs = new List<int>();
             for (int i = 0; i < tracks.Count; i++)
             {
-                if (tracks[i].TrackKind == MediaTrackKind.TimedMetadata) { subs.Add(i); }
+                if (tracks[i].TimedMetadataKind is TimedMetadataKind.Subtitle or TimedMetadataKind.Caption or TimedMetadataKind.ImageSubtitle) { subs.Add(i); }
             }
             actions.Add(new MenuAction("OFF", () =>
             {

@@ -261,7 +261,7 @@ public sealed class LibraryPage : Grid
             if (tab == LTab.Movies)
             {
                 var lists = await Task.WhenAll((matchAll ? picked.Take(1) : picked)
-                    .Select(c => Xtream.FetchVodStreams(creds, c, 30000, 1, 360)));
+                    .Select(c => Xtream.FetchVodStreams(creds, c, 30000)));
                 if (my != request) return;
                 var merged = lists.SelectMany(p => p).GroupBy(m => m.Id).Select(g => g.First());
                 if (matchAll && picked.Count > 1)
@@ -272,7 +272,7 @@ public sealed class LibraryPage : Grid
             else
             {
                 var lists = await Task.WhenAll((matchAll ? picked.Take(1) : picked)
-                    .Select(c => Xtream.FetchSeries(creds, c, 30000, 1, 360)));
+                    .Select(c => Xtream.FetchSeries(creds, c, 30000)));
                 if (my != request) return;
                 var merged = lists.SelectMany(p => p).GroupBy(s => s.Id).Select(g => g.First());
                 if (matchAll && picked.Count > 1)
@@ -287,6 +287,7 @@ public sealed class LibraryPage : Grid
 
     void SetTab(LTab t)
     {
+        if (multiGenre && t != tab) _ = LoadFirstPage(tab);
         tab = t;
         multiGenre = false; // a genre multi-pick belongs to one tab's library, not both
         BuildHeader();

@@ -221,7 +221,7 @@ public sealed class DetailPage : Grid
     }
     private DownloadEntry MakeMovieDownload()
     {
-        var (url, ext, _) = Xtream.MovieUrl(AppState.Creds!, new Movie { Id = target.Id, Name = target.Name, ContainerExtension = target.ContainerExtension });
+        var (url, ext, _) = Xtream.MovieUrl(AppState.Creds!, new Movie { Id = target.Id, Name = target.Name, ContainerExtension = vod?.ContainerExtension ?? target.ContainerExtension });
         return new DownloadEntry
         {
             Kind = DownloadKind.Movie, Id = target.Id, Name = target.Name,
@@ -405,7 +405,7 @@ public sealed class DetailPage : Grid
                 if (attempt > 0) await Task.Delay(2000 * attempt); // only failures are retried; an empty result is final
                 got = await Tmdb.ServerSeasonStills(target.Name, season);
             }
-            if (got is null) { stillsRequested.Remove(season); return; } // unfinished fetch must stay retryable — later Renders re-enter here
+            if (got is null) { DispatcherQueue?.TryEnqueue(() => stillsRequested.Remove(season)); return; } // unfinished fetch must stay retryable — later Renders re-enter here
             DispatcherQueue?.TryEnqueue(() => { stills[season] = got; if (got.Count > 0) Render(); });
         });
     }

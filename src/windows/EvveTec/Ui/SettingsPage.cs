@@ -110,7 +110,7 @@ public sealed class SettingsPage : Grid
     }
 
     string downloadsHint = "";
-    int lastDownloadCount = -1;
+    int lastDownloadCount = -1, lastDoneCount = -1;
 
     /// <summary>
     /// Settings can be open while downloads are made elsewhere, so the Downloads pane and
@@ -128,10 +128,11 @@ public sealed class SettingsPage : Grid
             RenderDetail(preserveScroll: true);
         }
 
-        // The sidebar is only rebuilt when the number of downloads changes.
-        if (total != lastDownloadCount)
+        // The sidebar is only rebuilt when the number of downloads, or of finished ones, changes.
+        if (total != lastDownloadCount || done != lastDoneCount)
         {
             lastDownloadCount = total;
+            lastDoneCount = done;
             BuildSide();
         }
     }
@@ -961,7 +962,8 @@ public sealed class SettingsPage : Grid
                 var path = Path.Combine(Store.Root, name);
                 if (File.Exists(path))
                 {
-                    files[name] = JsonDocument.Parse(File.ReadAllText(path)).RootElement.Clone();
+                    using var doc = JsonDocument.Parse(File.ReadAllText(path));
+                    files[name] = doc.RootElement.Clone();
                 }
             }
             await File.WriteAllTextAsync(file.Path, JsonSerializer.Serialize(files, new JsonSerializerOptions { WriteIndented = true }));
