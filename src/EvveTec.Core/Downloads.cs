@@ -86,8 +86,9 @@ public static class Downloads {
         if (e.Key.Length == 0) e.Key = KeyFor(e.Kind, e.Id);
         string Safe(string s) => string.Concat(s.Select(ch => Path.GetInvalidFileNameChars().Contains(ch) || ch == '/' || ch == '\\' ? '_' : ch)).Trim();
         var safe = Safe(e.Name);
+        var id = Safe(e.Id);
         var ext = Safe(Util.Nz(e.ContainerExtension) ?? Xtream.UrlContainerExtension(e.Url) ?? "mp4");
-        e.FilePath = Path.Combine(DownloadsFolder, $"{(safe.Length > 0 ? safe : Safe(e.Id))} [{Safe(e.Id)}].{ext}");
+        e.FilePath = Path.Combine(DownloadsFolder, $"{(safe.Length > 0 ? safe : id)} [{id}].{ext}");
         e.Status = DownloadStatus.Downloading;
         e.CreatedAt = e.UpdatedAt = Util.NowMs();
         lock (Gate) {

@@ -36,7 +36,6 @@ public static class Updater
     /// and closes the app so it can replace the files.</summary>
     public static async Task DownloadAndInstall(UpdateInfo u, IProgress<double>? progress, CancellationToken ct)
     {
-        if (!CanInstallInApp(u)) throw new Exception("This update can't be installed from the app.");
         var dir = Path.Combine(Path.GetTempPath(), "EvveTec-update");
         Directory.CreateDirectory(dir);
         var file = Path.Combine(dir, Path.GetFileName(new Uri(u.Url).AbsolutePath));
