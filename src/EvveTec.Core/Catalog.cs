@@ -8,9 +8,9 @@ namespace EvveTec.Core;
 public static class Catalog {
     private static readonly TimeSpan Ttl = TimeSpan.FromMinutes(10);
     internal static async Task<List<T>> LoadPages<T>(Func<int, Task<List<T>>> load, Func<T, string> id) {
-        List<T>[] c = await Task.WhenAll(new[]{1, 2, 3}.Select(load));
+        List<T>[] pages = await Task.WhenAll(new[]{1, 2, 3}.Select(load));
         HashSet<string> seen = new HashSet<string>();
-        return c.SelectMany(p => p).Where(x => seen.Add(id(x))).ToList();
+        return pages.SelectMany(p => p).Where(x => seen.Add(id(x))).ToList();
     }
     private static Catalogs? entry;
     private static Task<Catalogs>? inflight;
@@ -153,11 +153,11 @@ public static class Catalog {
         Task<List<TrendingTitle>> tmS = Tmdb.Trending(true, 3);
         await Task.WhenAll(new Task[] { curTask, tmM, tmS });
         Tmdb.Curation tmdb = curTask.Result;
-        List<TrendingTitle> all = tmdb.TopMovies.Select(ToTrending).Concat(tmM.Result).ToList();
+        List<TrendingTitle> movT = tmdb.TopMovies.Select(ToTrending).Concat(tmM.Result).ToList();
         List<TrendingTitle> serT = tmdb.TopSeries.Select(ToTrending).Concat(tmS.Result).ToList();
         var mIdx = TitleMatch.BuildIndex(movies, m => m.Name);
         var sIdx = TitleMatch.BuildIndex(series, s => s.Name);
-        var curM = TitleMatch.MatchTrending(all, mIdx, m => TitleMatch.CatalogYear(m.Name))
+        var curM = TitleMatch.MatchTrending(movT, mIdx, m => TitleMatch.CatalogYear(m.Name))
             .Select(m => ToPoster(c, m));
         List<PosterItem> topMovies = UniqueTake(
             curM.Concat(Top(movies.Where(m => ProviderScore(m.Rating) > 0), 20,
