@@ -46,7 +46,7 @@ public static class Catalog {
         try {
             await Task.WhenAll(new Task[] { movies, series, channels });
         } catch { }
-        if (movies.IsFaulted && series.IsFaulted && channels.IsFaulted) throw movies.Exception!.GetBaseException()!;
+        if (movies.IsFaulted && series.IsFaulted && channels.IsFaulted) throw movies.Exception!.GetBaseException();
         Catalogs fresh = new Catalogs {
             CredsKey  = c.Key,
             FetchedAt = DateTime.UtcNow,
@@ -207,9 +207,9 @@ public static class Catalog {
         }
         HomeRails outRails = new HomeRails {
             Hero = hero!,
-            TopMovies = topMovies!, TopSeries = topSeries!,
-            NewMovies = newMovies!, NewSeries = newSeries!, UpdatedSeries = updatedSeries!,
-            NewChannels = newChannels!,
+            TopMovies = topMovies, TopSeries = topSeries,
+            NewMovies = newMovies, NewSeries = newSeries, UpdatedSeries = updatedSeries,
+            NewChannels = newChannels,
             FetchedAt = Util.NowMs(), CredsKey = RailsKey(c),
         };
         Store.Save("home-rails.json", outRails);
