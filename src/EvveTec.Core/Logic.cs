@@ -28,9 +28,9 @@ namespace EvveTec.Core {
     public static List<string> RecentLog(int lines = 40)
     {
       try {
-        var url = System.IO.Path.Combine(Store.Root, "player.log");
-        if (!System.IO.File.Exists(url)) return new List<string>();
-        using var fs = new System.IO.FileStream(url, System.IO.FileMode.Open, System.IO.FileAccess.Read,
+        var path = System.IO.Path.Combine(Store.Root, "player.log");
+        if (!System.IO.File.Exists(path)) return new List<string>();
+        using var fs = new System.IO.FileStream(path, System.IO.FileMode.Open, System.IO.FileAccess.Read,
           System.IO.FileShare.ReadWrite);
         using var sr = new System.IO.StreamReader(fs);
         var txt = sr.ReadToEnd();
