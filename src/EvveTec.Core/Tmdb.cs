@@ -150,8 +150,8 @@ public static class Tmdb
             }
         }
         static List<CreditItem> Pop(IEnumerable<CreditItem> l) => l.OrderByDescending(x => x.Popularity).ToList();
-        var five = Pop(movies.Concat(series)).Take(10).ToList();
-        return new PersonCredits(Pop(movies).Take(40).ToList(), Pop(series).Take(40).ToList(), five);
+        var top = Pop(movies.Concat(series)).Take(10).ToList();
+        return new PersonCredits(Pop(movies).Take(40).ToList(), Pop(series).Take(40).ToList(), top);
     }
 
     public static async Task<List<TrendingTitle>> Trending(bool tv, int pages = 3)
