@@ -204,7 +204,7 @@ public static class Tmdb
             {
                 var t = Util.Str(e, "title");
                 if (t != null)
-                    list.Add(new Curated(t, int.TryParse(Util.Str(e, "year"), out var y) ? y : (int?)null,
+                    list.Add(new Curated(t, int.TryParse(Util.Str(e, "year"), out var y) ? y : null,
                         Util.Str(e, "kind") == "tv"));
             }
         return list;
