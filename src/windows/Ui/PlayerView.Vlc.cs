@@ -144,7 +144,7 @@ public sealed partial class PlayerView
                 if (startMs > 0 && target.Kind != ContentKind.Live)
                 {
                     p.Time = startMs;
-                    Nav.ShowToast("Resumed at " + Util.FmtClock((long)startMs));
+                    Nav.ShowToast("Resumed at " + Util.FmtClock(startMs));
                 }
                 if (Math.Abs(rate - 1) > 0.01) { p.SetRate((float)rate); }
                 ScheduleLanguagePrefs();
