@@ -176,9 +176,8 @@ public sealed partial class PlayerView
     void VlcAudioMenu()
     {
         var actions = new List<MenuAction>();
-        foreach (var ver in versions)
+        foreach (var v in versions)
         {
-            var v = ver;
             actions.Add(new MenuAction(v.Label.ToUpperInvariant(), () => SwitchVersion(v),
                 activeVersion?.Id == v.Id ? "ACTIVE" : null));
         }

@@ -458,9 +458,8 @@ public sealed partial class PlayerView : Grid
         var actions = new List<MenuAction>();
         foreach (var m in SleepSteps)
         {
-            int mm = m;
             actions.Add(new MenuAction(m == 0 ? "OFF" : $"{m} MINUTES",
-                () => SetSleep(mm), sleepMin == m ? "ACTIVE" : null));
+                () => SetSleep(m), sleepMin == m ? "ACTIVE" : null));
         }
         if (target.Kind != ContentKind.Live)
         {
@@ -1147,9 +1146,8 @@ public sealed partial class PlayerView : Grid
     {
         if (Vlc) { VlcAudioMenu(); return; }
         var actions = new List<MenuAction>();
-        foreach (var ver in versions)
+        foreach (var v in versions)
         {
-            var v = ver;
             actions.Add(new MenuAction(v.Label.ToUpperInvariant(), () => SwitchVersion(v),
                 activeVersion?.Id == v.Id ? "ACTIVE" : null));
         }
@@ -1225,11 +1223,10 @@ public sealed partial class PlayerView : Grid
         var actions = new List<MenuAction>();
         foreach (double r in new[] { 0.5, 0.75, 1.0, 1.25, 1.5, 1.75, 2.0 })
         {
-            double rr = r;
             actions.Add(new MenuAction(r.ToString("0.##") + "×", () =>
             {
-                SetRate(rr);
-                AppState.UpdateSettings(s => s.PlaybackSpeed = rr);
+                SetRate(r);
+                AppState.UpdateSettings(s => s.PlaybackSpeed = r);
             }, Math.Abs(rate - r) < 0.01 ? "ACTIVE" : null));
         }
         PlayerMenu("SPEED", actions);
