@@ -144,7 +144,7 @@ public sealed partial class PlayerView
                 if (startMs > 0 && target.Kind != ContentKind.Live)
                 {
                     p.Time = startMs;
-                    Nav.ShowToast("Resumed at " + Util.FmtClock((long)startMs));
+                    Nav.ShowToast("Resumed at " + Util.FmtClock(startMs));
                 }
                 if (Math.Abs(rate - 1) > 0.01) { p.SetRate((float)rate); }
                 ScheduleLanguagePrefs();
@@ -176,9 +176,8 @@ public sealed partial class PlayerView
     void VlcAudioMenu()
     {
         var actions = new List<MenuAction>();
-        foreach (var ver in versions)
+        foreach (var v in versions)
         {
-            var v = ver;
             actions.Add(new MenuAction(v.Label.ToUpperInvariant(), () => SwitchVersion(v),
                 activeVersion?.Id == v.Id ? "ACTIVE" : null));
         }
