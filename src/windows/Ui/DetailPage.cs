@@ -158,8 +158,8 @@ public sealed class DetailPage : Grid
             } };
             if (!string.IsNullOrEmpty(cm.Character))
                 col.Children.Add(Ui.Text(cm.Character, 9, "semi", P.TextSecondary, align: TextAlignment.Left, maxLines: 2));
-            var tap = new Tap(col, 0.85).Named(cm.Name); var c = cm;
-            tap.Click += () => Nav.OpenPerson(new PersonTarget { TmdbId = c.Id, Name = c.Name, ProfilePath = c.ProfilePath });
+            var tap = new Tap(col, 0.85).Named(cm.Name);
+            tap.Click += () => Nav.OpenPerson(new PersonTarget { TmdbId = cm.Id, Name = cm.Name, ProfilePath = cm.ProfilePath });
             row.Children.Add(tap);
         }
         return new StackPanel
@@ -302,19 +302,19 @@ public sealed class DetailPage : Grid
             chips.Children.Add(Ui.Text(meta[i].Text, 12, "semi", meta[i].Acc ? P.Accent : P.TextSecondary, sp: 0.04, align: TextAlignment.Left));
         }
         info.Children.Add(chips);
-        var rel = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 12 };
+        var actions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 12 };
         var resEp = ResumeEpisode(); var resMs = ResumeMovieMs(); string lab;
         if (!IsSeries) lab = resMs is not null ? "RESUME" : "PLAY";
         else lab = resEp is null ? "PLAY S1 E1" : $"RESUME S{resEp.Value.Season} E{resEp.Value.Ep.EpisodeNum?.ToString() ?? "?"}";
         var play = Ui.PrimaryButton(lab, "play", PlayPrimary);
         if (IsSeries && resEp is null && ActiveEpisodes.Count == 0) play.Opacity = 0.45; // no episodes yet — PlayPrimary no-ops until then
-        rel.Children.Add(play);
+        actions.Children.Add(play);
         var isFav = AppState.IsFavorite(target.Kind, target.Id);
-        rel.Children.Add(Ui.OutlineButton(isFav ? "IN FAVOURITES" : "FAVOURITE", "heart", () => AppState.ToggleFavorite(new FavoriteEntry { Key = FavKey, Kind = target.Kind, Id = target.Id, Name = target.Name, Logo = target.Logo }), isFav));
+        actions.Children.Add(Ui.OutlineButton(isFav ? "IN FAVOURITES" : "FAVOURITE", "heart", () => AppState.ToggleFavorite(new FavoriteEntry { Key = FavKey, Kind = target.Kind, Id = target.Id, Name = target.Name, Logo = target.Logo }), isFav));
         var hdKey = HeaderDownloadKey();
-        rel.Children.Add(new DownloadButton(() => hdKey is not null ? Downloads.Get(hdKey) : null, ToggleHeaderDownload,
+        actions.Children.Add(new DownloadButton(() => hdKey is not null ? Downloads.Get(hdKey) : null, ToggleHeaderDownload,
             "Download", 16, 30, 50));
-        info.Children.Add(rel);
+        info.Children.Add(actions);
         left.Children.Add(info);
         Grid.SetRow(info, 1);
         hero.Children.Add(left);
@@ -434,7 +434,6 @@ public sealed class DetailPage : Grid
         box.Children.Add(Ui.Rule(P.BorderStrong, 2));
         foreach (var ep in ActiveEpisodes)
         {
-            var epc = ep; // capture for the download tap handler
             var r = AppState.GetResume("episode:" + ep.Id);
             var frac = r is { DurationMs: > 0 } ? Math.Clamp((double)r.PositionMs / r.DurationMs!.Value, 0, 1) : 0;
             var row = new Grid { ColumnSpacing = 18, Padding = new(0, 14, 0, 14), BorderBrush = Theme.Brush(P.Border), BorderThickness = new(0, 0, 0, 1) };
@@ -460,15 +459,15 @@ public sealed class DetailPage : Grid
             // Per-episode download button — AFTER the duration text (Grid.Column 4) so it
             // anchors at the far right of the row.
             var epDl = new DownloadButton(
-                () => Downloads.Get(Downloads.KeyFor(DownloadKind.Episode, epc.Id)),
-                _ => ToggleEpisodeDownload(epc),
+                () => Downloads.Get(Downloads.KeyFor(DownloadKind.Episode, ep.Id)),
+                _ => ToggleEpisodeDownload(ep),
                 "Download episode",
                 18, 28, 0);
             epDl.VerticalAlignment = VerticalAlignment.Center;
             Grid.SetColumn(epDl, 4);
             row.Children.Add(epDl);
             var tap = new Tap(row, 0.9).Named(ep.Name);
-            tap.Click += () => PlayEpisode(epc);
+            tap.Click += () => PlayEpisode(ep);
             box.Children.Add(tap);
         }
         if (ActiveEpisodes.Count == 0) box.Children.Add(Ui.Text("No episodes available.", 12, "regular", P.TextSecondary, align: TextAlignment.Left).Also(t => t.Margin = new(0, 14, 0, 0)));
