@@ -114,10 +114,10 @@ public sealed class LivePage : Grid
         ResetEpg(); RebuildCats(); RebuildList();
         try
         {
-            var list2 = IsXtream ? await Xtream.FetchStreams(AppState.Creds!, id)
+            var fetched = IsXtream ? await Xtream.FetchStreams(AppState.Creds!, id)
                 : (id == "__all" ? all : all.Where(c => (c.GroupTitle ?? "Uncategorized") == id).ToList());
             if (gen != generation) return;
-            channels = list2; preview = Visible().FirstOrDefault();
+            channels = fetched; preview = Visible().FirstOrDefault();
         }
         catch (Exception e) { if (gen == generation) { err = Providers.Describe(e); channels = new(); } }
         finally { if (gen == generation) { loadingStreams = false; RebuildList(); RenderMain(); } }
@@ -199,7 +199,7 @@ public sealed class LivePage : Grid
         listStatus.Foreground = Theme.Brush(err != null ? Theme.P.Danger : Theme.P.TextSecondary);
         listStatus.Margin = new(6, 14, 6, 6);
         rows.Clear();
-        list.ItemsSource = loadingStreams ? null : (object?)vis;
+        list.ItemsSource = loadingStreams ? null : vis;
     }
 
     void RenderMain()
