@@ -119,10 +119,9 @@ public sealed class SearchPage : Grid
         foreach (var (k, name) in new (Kind, string)[]
             { (Kind.All, "ALL"), (Kind.Live, "LIVE"), (Kind.Movie, "MOVIES"), (Kind.Series, "SERIES") })
         {
-            var kk = k;
             chipHost.Children.Add(Ui.Chip(name, kind == k, () =>
                     {
-                        kind = kk;
+                        kind = k;
                         BuildChips();
                         Schedule(0);
                     }));
