@@ -123,13 +123,13 @@ public sealed class AccountPanel : StackPanel
             return;
         }
 
-        var out0 = Ui.OutlineButton("SIGN OUT OF THIS PC", icon: null, onClick: () =>
+        var signOut = Ui.OutlineButton("SIGN OUT OF THIS PC", icon: null, onClick: () =>
         {
             Account.SignOut();
             Nav.ShowToast("Signed out");
         });
-        out0.HorizontalAlignment = Microsoft.UI.Xaml.HorizontalAlignment.Stretch;
-        Children.Add(out0);
+        signOut.HorizontalAlignment = Microsoft.UI.Xaml.HorizontalAlignment.Stretch;
+        Children.Add(signOut);
 
         var del = Ui.OutlineButton("DELETE MY ACCOUNT", icon: null, onClick: () =>
         {
