@@ -192,12 +192,12 @@ public sealed class OnboardingPage : Grid
         Tap Option(string t, string sub, bool on, bool analytics)
         {
             var w = new Tap(Ui.VStack(3,
-                    Ui.Text(t, 14, "extra", on ? P_.AccentText : null, 0, 0, TextAlignment.Center),
-                    Ui.Text(sub, 11, "regular", on ? P_.AccentText : P_.TextSecondary, 0, 0, TextAlignment.Center)), 0.82)
+                    Ui.Text(t, 14, "extra", on ? Pal.AccentText : null, 0, 0, TextAlignment.Center),
+                    Ui.Text(sub, 11, "regular", on ? Pal.AccentText : Pal.TextSecondary, 0, 0, TextAlignment.Center)), 0.82)
             {
-                Background = on ? Theme.Brush(P_.Accent) : Theme.Brush(P_.Surface2),
+                Background = on ? Theme.Brush(Pal.Accent) : Theme.Brush(Pal.Surface2),
                 CornerRadius = new CornerRadius(14),
-                BorderBrush = Theme.Brush(on ? P_.Accent : P_.Border),
+                BorderBrush = Theme.Brush(on ? Pal.Accent : Pal.Border),
                 BorderThickness = new Thickness(1),
                 Padding = new Thickness(18, 14, 18, 14)
             }.Named(t);
@@ -205,7 +205,7 @@ public sealed class OnboardingPage : Grid
             return w;
         }
     }
-    private static Palette P_ => Theme.P;
+    private static Palette Pal => Theme.P;
 
     private void LoginStep(StackPanel p)
     {
@@ -291,13 +291,13 @@ public sealed class OnboardingPage : Grid
         {
             UIElement icon = c.State switch
             {
-                CheckState.Done => Ui.Icon("check", 14, P_.Live),
-                CheckState.Failed => Ui.Icon("close", 14, P_.Danger),
-                CheckState.Running => new ProgressRing { IsActive = true, Width = 16, Height = 16, Foreground = Theme.Brush(P_.Accent) },
-                _ => Ui.Icon("more", 14, P_.TextTertiary)
+                CheckState.Done => Ui.Icon("check", 14, Pal.Live),
+                CheckState.Failed => Ui.Icon("close", 14, Pal.Danger),
+                CheckState.Running => new ProgressRing { IsActive = true, Width = 16, Height = 16, Foreground = Theme.Brush(Pal.Accent) },
+                _ => Ui.Icon("more", 14, Pal.TextTertiary)
             };
             var row = Ui.HStack(12, new Grid { Width = 20, Height = 20, Children = { icon } },
-                Ui.Text(c.Label, 14, "semi", c.State == CheckState.Pending ? P_.TextTertiary : null, 0, 0, TextAlignment.Center));
+                Ui.Text(c.Label, 14, "semi", c.State == CheckState.Pending ? Pal.TextTertiary : null, 0, 0, TextAlignment.Center));
             p.Children.Add(row);
         }
     }
@@ -310,7 +310,7 @@ public sealed class OnboardingPage : Grid
         foreach (var (n, u) in stats)
             statRow.Children.Add(Ui.Card(Ui.VStack(2,
                 Ui.Text(n, 21, "extra", null, -0.02, 1, TextAlignment.Center),
-                Ui.Text(u, 9, "extra", P_.TextTertiary, 0.11, 0, TextAlignment.Center)), P_.Surface1, 14, P_.Border, new Thickness(14, 12, 14, 12)));
+                Ui.Text(u, 9, "extra", Pal.TextTertiary, 0.11, 0, TextAlignment.Center)), Pal.Surface1, 14, Pal.Border, new Thickness(14, 12, 14, 12)));
         p.Children.Add(Ui.HScroll(statRow));
         var go = Ui.PrimaryButton("START WATCHING", "play", done);
         go.HorizontalAlignment = HorizontalAlignment.Stretch;
