@@ -116,8 +116,8 @@ public static class Widgets
     /// <summary>Header + an arrow-cycling horizontal scroller around any cell row.</summary>
     public static UIElement RailShell(string title, UIElement content, double jump, string? meta = null)
     {
-        var ofs = Ui.HScroll(content);
-        Tap brz(string glyph, int dir)
+        var scroller = Ui.HScroll(content);
+        Tap Arrow(string glyph, int dir)
         {
             var b = new Tap(Ui.Icon(glyph, 12, Theme.P.TextSecondary), 0.82)
             {
@@ -125,7 +125,7 @@ public static class Widgets
                 BorderBrush = Theme.Brush(Theme.P.Border), BorderThickness = new Thickness(1),
             };
             b.Named(dir < 0 ? "Scroll left" : "Scroll right");
-            b.Click += () => ofs.ChangeView(Math.Max(0, ofs.HorizontalOffset + dir * jump), null, null, false);
+            b.Click += () => scroller.ChangeView(Math.Max(0, scroller.HorizontalOffset + dir * jump), null, null, false);
             return b;
         }
         var head = new Grid { Padding = new Thickness(Metrics.Pad, 0, Metrics.Pad, 12) };
@@ -134,13 +134,13 @@ public static class Widgets
         head.Children.Add(Ui.RailLabel(title));
         var rightStack = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10 };
         if (meta != null) rightStack.Children.Add(Ui.Text(meta, 10, "semi", Theme.P.TextTertiary, 0.08));
-        rightStack.Children.Add(brz("chevronLeft", -1));
-        rightStack.Children.Add(brz("chevronRight", 1));
+        rightStack.Children.Add(Arrow("chevronLeft", -1));
+        rightStack.Children.Add(Arrow("chevronRight", 1));
         Grid.SetColumn(rightStack, 1);
         head.Children.Add(rightStack);
         var outer = new StackPanel { Spacing = 0, Margin = new Thickness(0, 0, 0, 28) };
         outer.Children.Add(head);
-        outer.Children.Add(ofs);
+        outer.Children.Add(scroller);
         return outer;
     }
 
