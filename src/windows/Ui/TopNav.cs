@@ -77,7 +77,7 @@ public sealed class TopNav : Grid
         var avatar = new Border { Width = 30, Height = 30, CornerRadius = new CornerRadius(15), Background = Theme.Brush(prof?.Avatar ?? p.Accent),
             Child = Ui.Also(Ui.Text(string.IsNullOrEmpty(prof?.Name) ? "?" : prof!.Name[..1].ToUpperInvariant(), 13, "extra", prof?.Avatar != null ? "#ffffff" : p.AccentText, align: TextAlignment.Center),
                 t => { t.HorizontalAlignment = HorizontalAlignment.Center; t.VerticalAlignment = VerticalAlignment.Center; }) };
-        var profBtn = new Tap(Ui.HStack(9, new UIElement[] { avatar, Ui.Also(Ui.Text(prof?.Name ?? "—", 12, "bold_", p.TextSecondary, 0.04, maxLines: 1), t => { t.MaxWidth = 110; t.VerticalAlignment = VerticalAlignment.Center; }) }), hoverOpacity: 0.82) { Padding = new Thickness(4) }.Named("Switch profile");
+        var profBtn = new Tap(Ui.HStack(9, new UIElement[] { avatar, Ui.Also(Ui.Text(prof?.Name ?? "—", 12, "bold", p.TextSecondary, 0.04, maxLines: 1), t => { t.MaxWidth = 110; t.VerticalAlignment = VerticalAlignment.Center; }) }), hoverOpacity: 0.82) { Padding = new Thickness(4) }.Named("Switch profile");
         profBtn.Click += Nav.OpenProfiles;
         right.Children.Add(profBtn);
 
