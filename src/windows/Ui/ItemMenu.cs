@@ -55,7 +55,7 @@ public static class ItemMenu
         head.ColumnDefinitions.Add(new ColumnDefinition());
         head.Children.Add(Ui.Poster(item.Logo, headW, headH, 10, item.Name));
         var headText = Ui.VStack(4, new[] {
-            (UIElement)Ui.Text(item.Name, 15, "extra", null, -0.01, 2),
+            Ui.Text(item.Name, 15, "extra", null, -0.01, 2),
             Ui.Text(kindLabel, 9, "extra", Theme.P.TextSecondary, 0.10),
         });
         Grid.SetColumn(headText, 1);
