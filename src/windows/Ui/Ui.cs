@@ -87,7 +87,7 @@ public static class Ui
     public static FontIcon Icon(string name, double size = 14, string? color = null, bool filled = false)
     {
         string glyph = name == "heart" ? (filled ? "\uEB52" : "\uEB51") : Glyphs.GetValueOrDefault(name, "\uE783");
-        var fi = new FontIcon
+        return new FontIcon
         {
             Glyph = glyph,
             FontSize = size,
@@ -97,7 +97,6 @@ public static class Ui
             VerticalAlignment = VerticalAlignment.Center,
             MirroredWhenRightToLeft = false
         };
-        return fi;
     }
 
     // ---------- Cards / buttons ----------
@@ -340,7 +339,7 @@ public static class Ui
     public static ItemsRepeater PosterGrid(IEnumerable<UIElement> cells, double cellW, double hGap, double vGap)
     {
         var items = cells.ToList();
-        var repeater = new ItemsRepeater
+        return new ItemsRepeater
         {
             ItemsSource = items,
             Layout = new UniformGridLayout
@@ -353,7 +352,6 @@ public static class Ui
             },
             ItemTemplate = new ElementTemplateAdapter()
         };
-        return repeater;
     }
 }
 
