@@ -391,10 +391,10 @@ public sealed partial class MainWindow : Window
     async Task ShowLegalNoticeIfDue()
     {
         var seen = AppState.Settings.LegalNoticeSeen ?? "";
-        if (string.CompareOrdinal(seen, "2026-10-12") < 0 && !LegalNotice.IsExistingInstall())
+        if (string.CompareOrdinal(seen, LegalNotice.CurrentId) < 0 && !LegalNotice.IsExistingInstall())
         {
-            AppState.UpdateSettings(s => s.LegalNoticeSeen = "2026-10-12");
-            seen = "2026-10-12";
+            AppState.UpdateSettings(s => s.LegalNoticeSeen = LegalNotice.CurrentId);
+            seen = LegalNotice.CurrentId;
         }
         // An empty or garbled response means "say nothing", not "mark it seen".
         var notice = await LegalNotice.Fetch();
