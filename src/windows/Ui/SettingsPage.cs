@@ -344,10 +344,9 @@ public sealed class SettingsPage : Grid
         s.Children.Add(Rows.Group("PLAN"));
         var lic = License.Current;
         var status = lic == null ? "FREE" : License.IsTrialEnded(lic) ? "TRIAL ENDED" : License.Allowed(lic) ? (lic.Type == "trial" ? "FREE TRIAL" : "PREMIUM") : lic.Status.ToUpperInvariant();
-        var rows = Rows.Value("EvveTec Premium",
+        s.Children.Add(Rows.Value("EvveTec Premium",
             lic == null ? "Unlock downloads, search, the guide and no ads."
-            : DateTime.TryParse(lic.ExpiresAt, out var d) ? (License.IsValid(lic) ? "Active until " + d.ToString("d MMM yyyy") : "Ended " + d.ToString("d MMM yyyy")) : "Licence key on this device", status);
-        s.Children.Add(rows);
+            : DateTime.TryParse(lic.ExpiresAt, out var d) ? (License.IsValid(lic) ? "Active until " + d.ToString("d MMM yyyy") : "Ended " + d.ToString("d MMM yyyy")) : "Licence key on this device", status));
         if (lic == null || !License.Allowed(lic))
         {
             s.Children.Add(Rows.Action("Subscribe on the website", "Pick a plan with your account; EvveTec unlocks by itself once it's paid.", "OPEN",
