@@ -35,7 +35,7 @@ public static class Account
 
     private const string DataFile = "account.json";
 
-    // The saved sign-in, unwrapped for DPAPI (CurrentUser), so it decrypts only under
+    // The saved sign-in, wrapped with DPAPI (CurrentUser), so it decrypts only under
     // this Windows user.
     private static AccountData? data = Store.Load<AccountData>(DataFile);
     private static string? cachedToken;

@@ -4,7 +4,7 @@ using System.Text.Json.Serialization;
 namespace EvveTec.Core;
 
 /// <summary>
-/// Plain local store under %LOCALAPPDATA%\NovaCast, kept as JSON documents.
+/// Plain local store under %LOCALAPPDATA%\EvveTec, kept as JSON documents.
 /// EVVETEC_DATA overrides the root.
 /// </summary>
 public static class Store
